@@ -1,0 +1,33 @@
+using System;
+
+namespace Common.Client.Messages
+{
+    public class ForceNextKeyFrameMessage : GenericMessage
+    {
+        public ForceNextKeyFrameMessage()
+        {
+        }
+
+        public override MessageType Type => MessageType.ForceNextKeyFrameMessage;
+
+        public override byte[] GetRawMessage()
+        {
+            var length = 6;
+            var message = new byte[length];
+
+            // Opcode
+            message[0] = 0;
+            message[1] = 33;
+
+            // Length
+            Buffer.BlockCopy(BitConverter.GetBytes(length), 0, message, 2, 4);
+
+            return message;
+        }
+
+        public static new GenericMessage GetMessage(byte[] message)
+        {
+            return new ForceNextKeyFrameMessage();
+        }
+    }
+}

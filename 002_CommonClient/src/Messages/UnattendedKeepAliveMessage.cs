@@ -1,0 +1,31 @@
+using System;
+
+namespace Common.Client.Messages
+{
+	public class UnattendedKeepAliveMessage : GenericMessage
+	{
+		public UnattendedKeepAliveMessage() { }
+
+		public override MessageType Type => MessageType.UnattendedKeepAlive;
+		public override byte[] GetRawMessage()
+		{
+			var messageLength = 7;
+			var message = new byte[messageLength];
+			message[1] = 66;
+			Buffer.BlockCopy(BitConverter.GetBytes(messageLength), 0, message, 2, 4);
+
+			message[6] = 2;
+			return message;
+		}
+
+		public static GenericMessage GetMessage(byte[] message)
+		{
+			return new UnattendedKeepAliveMessage();
+		}
+
+		public static int ParseProtocolVersion(byte[] message)
+		{
+			return (int)message[6];
+		}
+	}
+}

@@ -1,0 +1,11 @@
+namespace Common.Client.Models
+{
+    /// <summary>
+    /// Length is the number of valid bytes in Data.
+    /// </summary>
+    public class Frame
+    {
+        public byte[] Data;
+        public int Length;
+    }
+}
