@@ -263,6 +263,9 @@ namespace Common.Client.Messages
                 case MessageType.UnattendedKeepAlive:
                     receivedMessage = UnattendedKeepAliveMessage.GetMessage(message);
                     break;
+                case MessageType.UnattendedInitialization:
+                    receivedMessage = UnattendedInitializationMessage.GetMessage(message);
+                    break;
 
                 default:
                     Console.WriteLine("Received unknown message type: " + messageType);

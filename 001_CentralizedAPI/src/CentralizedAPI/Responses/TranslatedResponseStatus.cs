@@ -1,0 +1,8 @@
+namespace CentralizedAPI.Responses
+{
+    public enum TranslatedResponseStatus
+    {
+        Error,
+        Success
+    }
+}

@@ -1,0 +1,10 @@
+namespace Common.Models
+{
+    public enum PasswordElement
+    {
+        lowercase,
+        uppercase,
+        numbers,
+        specialChars
+    }
+}

@@ -1,0 +1,9 @@
+namespace Common.Client
+{
+    public enum DirectConnectionStatus
+    {
+        Connected,
+        Reconnecting,
+        Aborted
+    }
+}

@@ -1,0 +1,7 @@
+namespace Common.Client.Messages
+{
+    public enum GetRoomUsernamesReason : byte
+    {
+        UpdateRoomUserList
+    }
+}

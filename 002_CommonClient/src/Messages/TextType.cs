@@ -1,0 +1,12 @@
+namespace Common.Client.Messages
+{
+    /// <summary>
+    /// Kind of text a remote command event carries.
+    /// </summary>
+    public enum TextType : byte
+    {
+        Input,
+        Output,
+        Error
+    }
+}

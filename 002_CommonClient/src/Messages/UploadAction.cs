@@ -1,0 +1,8 @@
+namespace Common.Client.Messages
+{
+    public enum UploadAction : byte
+    {
+        Send,
+        Cancel
+    }
+}

@@ -1,0 +1,10 @@
+namespace Common.Client.Models
+{
+    public enum ConnectionStatus
+    {
+        Connecting,
+        Connected,
+        Disconnected,
+        Failed
+    }
+}

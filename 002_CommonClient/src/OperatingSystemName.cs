@@ -1,0 +1,9 @@
+namespace Common.Client
+{
+    public enum OperatingSystemName : byte
+    {
+        Windows,
+        MacOs,
+        Android
+    }
+}
