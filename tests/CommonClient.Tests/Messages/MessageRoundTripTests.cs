@@ -95,7 +95,7 @@ namespace CommonClient.Tests.Messages
             var covered = RelayMessages().Concat(DirectMessages()).Select(m => m.GetType()).ToHashSet();
             var messageClasses = typeof(GenericMessage).Assembly.GetTypes()
                 .Where(t => t.IsSubclassOf(typeof(GenericMessage)) && !t.IsAbstract);
-            Assert.Empty(messageClasses.Where(t => !covered.Contains(t)));
+            Assert.All(messageClasses, t => Assert.Contains(t, covered));
         }
 
         private static void AssertRoundTrip(GenericMessage message, Func<byte[], GenericMessage> parse)
