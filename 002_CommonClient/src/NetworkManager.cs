@@ -158,16 +158,16 @@ namespace Common.Client
             }
 
 
+            // Must be set before the listener starts and before SendMessage is used; SendMessage
+            // drops messages while it is false.
+            isListening = true;
+
             if (ConnectionInfo.ConnectionRole.Viewer.Equals(info.Role) && (!isWakingOnLan || isWolFirstAttempt))
             {
                 statusMessageDisplayer?.DisplayStatusMessage(Lang.Translate("V1", "PleaseWaitUntilAScreenIsShared"));
                 GetRoomUsernamesMessage updateUsersMessage = new GetRoomUsernamesMessage(GetRoomUsernamesReason.UpdateRoomUserList);
                 SendMessage(updateUsersMessage);
             }
-
-            // Must be set before the listener starts and before SendMessage is used; SendMessage
-            // drops messages while it is false.
-            isListening = true;
 
             relayListener = new Thread(() => Listen())
             {

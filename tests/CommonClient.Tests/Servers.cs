@@ -13,18 +13,23 @@ namespace CommonClient.Tests
     public class Servers : IAsyncLifetime
     {
         public ApiStub Api { get; private set; }
+        public RelayServerStub Relay { get; private set; }
 
         public const string AdministrationKey = "admin-subscription";
 
         public async Task InitializeAsync()
         {
+            Relay = RelayServerStub.Start();
             Api = await ApiStub.StartAsync();
+            Api.Relays["localhost"] = Relay.Port;
+            Relay.ApiBaseUrl = "https://" + Api.Hostname;
             Api.AdministrationKeys.Add(AdministrationKey);
             Common.Client.Api.Hostname = Api.Hostname;
         }
 
         public async Task DisposeAsync()
         {
+            Relay.Dispose();
             await Api.DisposeAsync();
         }
 

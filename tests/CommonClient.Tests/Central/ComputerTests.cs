@@ -24,7 +24,6 @@ namespace CommonClient.Tests.Central
         [Fact]
         public async Task ThisComputerGetsItsIdRelayAndSettings()
         {
-            servers.Api.Relays["localhost"] = 4443;
             GlobalSettings.MachineId = string.Empty;
             Servers.ForgetSession();
 
@@ -34,7 +33,7 @@ namespace CommonClient.Tests.Central
             Assert.True(UserClient.WaitForCurrentComputerInfo(10));
             var computer = UserClient.currentComputerInfo;
             Assert.Matches("^[0-9]{9}$", computer.RemoteSupportId);
-            Assert.Equal(4443, computer.NearestRelays["localhost"]);
+            Assert.Equal(servers.Relay.Port, computer.NearestRelays["localhost"]);
             Assert.Equal(1920, VideoSettings.TargetWidth);
 
             var userName = await Servers.SignInNewUser("frank");
@@ -43,7 +42,7 @@ namespace CommonClient.Tests.Central
             Assert.Equal($"frank ({computer.RemoteSupportId})", UserClient.DisplayName);
 
             var relay = await UserClient.GetComputerRelayAsync(computer.RemoteSupportId);
-            Assert.Equal(("localhost", 4443), (relay.Hostname, relay.Port));
+            Assert.Equal(("localhost", servers.Relay.Port), (relay.Hostname, relay.Port));
             Assert.Null(await UserClient.GetComputerRelayAsync("000000000"));
 
             await UserClient.AddOrEditUserComputerAsync(new UserComputerResponse { RemoteSupportId = computer.RemoteSupportId, Name = "Mine" });
