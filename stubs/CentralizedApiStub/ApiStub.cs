@@ -690,9 +690,15 @@ namespace RemoteSupport.Stubs
             return Ok;
         }
 
+        /// <summary>
+        /// The sessions, started between start and end, of the user's computers or in which the
+        /// user took part.
+        /// </summary>
         private IEnumerable<DetailedSession> SessionsOf(User user, DateTime start, DateTime end)
         {
-            return reportSessions.Where(s => s.StartedAt >= start && s.StartedAt <= end && s.ParticipantConnections.Any(p => p.UserId == user.Id));
+            var ownComputers = computers.Values.Where(c => c.Owner == user).Select(c => c.RemoteSupportId).ToList();
+            return reportSessions.Where(s => s.StartedAt >= start && s.StartedAt <= end
+                                             && (ownComputers.Contains(s.RemoteSupportId) || s.ParticipantConnections.Any(p => p.UserId == user.Id)));
         }
 
         private const string BeginBlobDelimiter = "---BEGIN_BLOB---";
