@@ -26,11 +26,13 @@ namespace CommonClient.Tests.Central
         {
             GlobalSettings.MachineId = string.Empty;
             Servers.ForgetSession();
+            UserClient.currentComputerInfo = null;
 
             UserClient.InitializeComputerAndUserInfo("fingerprint-hash", 1920, 1080);
             Assert.Matches("^[A-Z0-9]{64}$", GlobalSettings.MachineId);
             Assert.True(UserClient.WaitForUserInfo(10));
             Assert.True(UserClient.WaitForCurrentComputerInfo(10));
+            Session.TestHost.WaitUntil(() => UserClient.currentComputerInfo != null);
             var computer = UserClient.currentComputerInfo;
             Assert.Matches("^[0-9]{9}$", computer.RemoteSupportId);
             Assert.Equal(servers.Relay.Port, computer.NearestRelays["localhost"]);
