@@ -871,8 +871,16 @@ namespace Common.Client
         /// </summary>
         public void Disconnect()
         {
-            // Inform peer
-            SendToPeer(new EncryptedMessage(new WillDisconnectMessage()));
+            // Inform peer, here rather than through SendToPeer's thread pool, so that the notice
+            // is sent before the socket closes below.
+            foreach (var connectedPeer in Peers.Where(kvp => PeerStatus.Connected.Equals(kvp.Value.Status)))
+            {
+                var endpoint = GetPeerEndpoint(connectedPeer.Value.Info);
+                if (endpoint != null)
+                {
+                    Listener?.Client?.SendTo(new EncryptedMessage(new WillDisconnectMessage()).GetRawMessage(), endpoint);
+                }
+            }
 
             foreach (var peer in Peers)
             {

@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Common.Client;
+using Common.Client.Extensions;
+using Common.Client.Helpers;
+using Common.Client.Messages;
+using CommonClient.Tests.Session;
+using Xunit;
+
+namespace CommonClient.Tests.Direct
+{
+    /// <summary>
+    /// Runs inside the test network namespace: the peers reach each other on its 10.9.0.1.
+    /// </summary>
+    [Collection("servers")]
+    public class DirectConnectionTests
+    {
+        private sealed class Peer : IDisposable
+        {
+            public readonly List<GenericMessage> Received = new List<GenericMessage>();
+            public readonly List<DirectConnectionEvent> Events = new List<DirectConnectionEvent>();
+            public readonly DirectConnection Connection;
+            public readonly PeerInfoMessage Info;
+
+            public Peer()
+            {
+                Connection = new DirectConnection(_ => { }, m => { lock (Received) Received.Add(m); }, e => { lock (Events) Events.Add(e); });
+                var info = Connection.MyPeerInfo;
+                info.ClientId = Guid.NewGuid();
+                // As it crosses the relay.
+                GenericMessage.TryParse(info.GetRawMessage(), null, 0, out var relayed);
+                Info = (PeerInfoMessage)relayed;
+            }
+
+            public bool Has(DirectConnectionStatus status, DirectConnectionStatusChangeReason reason, PeerInfoMessage about)
+            {
+                lock (Events)
+                {
+                    return Events.Any(e => e.Status == status && e.Reason == reason && e.PeerInfo.ClientId == about.ClientId);
+                }
+            }
+
+            public T WaitFor<T>(Func<T, bool> match) where T : GenericMessage
+            {
+                T found = null;
+                TestHost.WaitUntil(() =>
+                {
+                    lock (Received)
+                    {
+                        found = Received.OfType<T>().FirstOrDefault(match);
+                    }
+
+                    return found != null;
+                });
+                return found;
+            }
+
+            public void Dispose() => Connection.Disconnect();
+        }
+
+        public DirectConnectionTests(Servers servers)
+        {
+        }
+
+        [Fact]
+        public void PeersConnectDirectlyAndExchangeEncryptedMessages()
+        {
+            using var alice = new Peer();
+            using var bob = new Peer();
+            var silent = new Peer();
+            silent.Connection.Disconnect();
+            Assert.Equal(IPAddress.Parse("10.9.0.1"), alice.Info.PrivateIpAddress);
+
+            alice.Connection.TryConnecting(bob.Info);
+            bob.Connection.TryConnecting(alice.Info);
+            alice.Connection.TryConnecting(silent.Info);
+            TestHost.WaitUntil(() => alice.Has(DirectConnectionStatus.Connected, default, bob.Info) && bob.Has(DirectConnectionStatus.Connected, default, alice.Info));
+            Assert.True(alice.Connection.AreClientsConnected);
+
+            alice.Connection.SendToPeer(new ChatMessage("Alice", "over the direct link"));
+            var frame = Enumerable.Range(0, 20000).Select(i => (byte)(i % 251)).ToArray();
+            bob.Connection.SendToPeer(new ScreenFrameMessage(frame.Length, 7, true, 7, DateTime.UtcNow, frame, false));
+            Assert.Equal("Alice", bob.WaitFor<ChatMessage>(m => m.Text == "over the direct link").Username);
+            Assert.Equal(frame, alice.WaitFor<ScreenFrameMessage>(m => m.FrameId == 7).Data);
+            Assert.True(alice.Connection.IsReceivingRecomposedMessages);
+
+            TestHost.WaitUntil(() => alice.Has(DirectConnectionStatus.Aborted, DirectConnectionStatusChangeReason.MaxRetryAttemptReached, silent.Info), 40);
+            lock (alice.Events)
+            {
+                Assert.Equal(2, alice.Events.Count(e => e.Status == DirectConnectionStatus.Reconnecting && e.Reason == DirectConnectionStatusChangeReason.Timeout));
+            }
+
+            // Keep-alives held the other link meanwhile.
+            Assert.False(alice.Has(DirectConnectionStatus.Reconnecting, DirectConnectionStatusChangeReason.Timeout, bob.Info));
+            Assert.True(bob.Connection.AreClientsConnected);
+
+            bob.Connection.Disconnect();
+            TestHost.WaitUntil(() => alice.Has(DirectConnectionStatus.Aborted, DirectConnectionStatusChangeReason.ValidRequest, bob.Info));
+            alice.WaitFor<WillDisconnectMessage>(m => true);
+            Assert.False(alice.Connection.AreClientsConnected);
+        }
+
+        [Fact]
+        public void InvalidOrUnknownPeersAreRefused()
+        {
+            using var alice = new Peer();
+            using var bob = new Peer();
+
+            var noPort = new PeerInfoMessage(bob.Info.PublicIpAddress, 0, bob.Info.PrivateIpAddress, 0, bob.Info.EncryptionKey, Guid.NewGuid());
+            var noId = new PeerInfoMessage(bob.Info.PublicIpAddress, bob.Info.PublicPort, bob.Info.PrivateIpAddress, bob.Info.PrivatePort, bob.Info.EncryptionKey);
+            var elsewhere = new PeerInfoMessage(IPAddress.None, 4000, IPAddress.Parse("192.0.2.10"), 4000, bob.Info.EncryptionKey, Guid.NewGuid());
+            alice.Connection.TryConnecting(noPort);
+            alice.Connection.TryConnecting(noId);
+            alice.Connection.TryConnecting(elsewhere);
+            alice.Connection.TryConnecting(bob.Info);
+            alice.Connection.TryConnecting(bob.Info);
+            Assert.True(alice.Has(DirectConnectionStatus.Aborted, DirectConnectionStatusChangeReason.InvalidPort, noPort));
+            Assert.True(alice.Has(DirectConnectionStatus.Aborted, DirectConnectionStatusChangeReason.InvalidClientId, noId));
+            Assert.True(alice.Has(DirectConnectionStatus.Aborted, DirectConnectionStatusChangeReason.NotInTheSameSubnet, elsewhere));
+            Assert.True(alice.Has(DirectConnectionStatus.Aborted, DirectConnectionStatusChangeReason.AlreadyAdded, bob.Info));
+
+            // A valid message from a port no peer has is dropped.
+            using (var stranger = new UdpClient(new IPEndPoint(IPAddress.Parse("10.9.0.1"), 0)))
+            {
+                var raw = new EncryptedMessage(new ChatMessage("Stranger", "let me in")).GetRawMessage();
+                stranger.Send(raw, raw.Length, new IPEndPoint(alice.Info.PrivateIpAddress, alice.Info.PrivatePort));
+            }
+
+            Thread.Sleep(500);
+            lock (alice.Received)
+            {
+                Assert.Empty(alice.Received);
+            }
+        }
+
+        [Fact]
+        public void SubnetsAndEncryptionKeys()
+        {
+            var mask = IPAddress.Parse("255.255.255.0");
+            Assert.True(IPAddress.Parse("10.9.0.1").IsInSameSubnet(IPAddress.Parse("10.9.0.200"), mask));
+            Assert.False(IPAddress.Parse("10.9.0.1").IsInSameSubnet(IPAddress.Parse("10.9.1.1"), mask));
+            Assert.False(IPAddress.Parse("10.9.0.1").IsInSameSubnet(IPAddress.IPv6Loopback, mask));
+
+            var data = new ChatMessage("Alice", "secret").GetRawMessage();
+            var encrypted = SecretHelper.AESEncryption.Encrypt(data);
+            Assert.NotEqual(data, encrypted[16..]);
+            Assert.Equal(data, SecretHelper.AESEncryption.Decrypt(encrypted, data.Length, SecretHelper.AESEncryption.GetEncryptionKey()));
+            Assert.Null(SecretHelper.AESEncryption.Decrypt(encrypted, data.Length, new string('0', 64)));
+            Assert.Null(SecretHelper.AESEncryption.Decrypt(encrypted, data.Length, "not a key"));
+            Assert.Equal(64, SecretHelper.ComputeSha256Hash(data).Length);
+        }
+    }
+}
