@@ -28,10 +28,10 @@ namespace Common.Client
         /// </summary>
         public DirectConnection(Action<string> logger, Action<GenericMessage> processDirectMessage, Action<DirectConnectionEvent> connectionStatusChangedDel)
         {
-            LoadNetworkInfo();
             log = logger;
             OnDirectConnectionStatusChanged = connectionStatusChangedDel;
             ProcessDirectMessage = processDirectMessage;
+            LoadNetworkInfo();
 
             log($"Start listening on direct connection at: {DateTimeOffset.Now}");
 
