@@ -6,6 +6,9 @@ cd "$(dirname "$0")/.."
 
 dotnet build tests/CommonClient.Tests/CommonClient.Tests.csproj
 
+if ! command -v ip >/dev/null; then
+    apt-get update && apt-get install -y iproute2
+fi
 if ! ip netns list | grep -qw rs-test; then
     ip netns add rs-test
 fi
