@@ -42,14 +42,13 @@ namespace Common.Client.Helpers
                     var fragment = FragmentMessages.Take(cancellationTokenSource.Token);
                     if (!partialMessages.TryGetValue(fragment.Sha256, out var partialMessage))
                     {
-                        partialMessages[fragment.Sha256] = new PartialMessage(fragment);
+                        partialMessage = partialMessages[fragment.Sha256] = new PartialMessage(fragment);
                     }
                     else
                     {
                         partialMessage.Restore(fragment);
                     }
 
-                    partialMessage = partialMessages[fragment.Sha256];
                     if (!partialMessage.IsRestored)
                     {
                         continue;
