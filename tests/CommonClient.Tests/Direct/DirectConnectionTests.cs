@@ -44,20 +44,7 @@ namespace CommonClient.Tests.Direct
                 }
             }
 
-            public T WaitFor<T>(Func<T, bool> match) where T : GenericMessage
-            {
-                T found = null;
-                TestHost.WaitUntil(() =>
-                {
-                    lock (Received)
-                    {
-                        found = Received.OfType<T>().FirstOrDefault(match);
-                    }
-
-                    return found != null;
-                });
-                return found;
-            }
+            public T WaitFor<T>(Func<T, bool> match) where T : GenericMessage => TestHost.WaitFor(Received, match);
 
             public void Dispose() => Connection.Disconnect();
         }

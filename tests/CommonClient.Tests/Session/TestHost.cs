@@ -90,7 +90,12 @@ namespace CommonClient.Tests.Session
 
         public string Get() => "test-fingerprint";
 
-        public T WaitFor<T>(Func<T, bool> match = null) where T : GenericMessage
+        public T WaitFor<T>(Func<T, bool> match = null) where T : GenericMessage => WaitFor(messages, match);
+
+        /// <summary>
+        /// Waits until a message of type T that matches is in messages, which another thread fills.
+        /// </summary>
+        public static T WaitFor<T>(List<GenericMessage> messages, Func<T, bool> match) where T : GenericMessage
         {
             T found = null;
             WaitUntil(() =>
