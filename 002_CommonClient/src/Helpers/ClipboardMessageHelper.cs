@@ -86,6 +86,7 @@ namespace Common.Client.Helpers
                         currentClipboardContents = new ClipboardContents(currentClipboardSubContent);
                         CurrentClipboardContents.TryAdd(clipboardFragmentMessage.ContentId, currentClipboardContents);
                     }
+                    currentClipboardContents.Contents.TryAdd(currentClipboardSubContent.Type, currentClipboardSubContent);
 
                     if (OnClipboardContentsProgress != null)
                     {

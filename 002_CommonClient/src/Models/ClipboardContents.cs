@@ -51,7 +51,7 @@ namespace Common.Client.Models
             {
                 if (Contents.Count > 0)
                 {
-                    return Contents.Sum(a => a.Value.TotalSequenceNumber) == TotalSequenceNumber && Contents.All(kvp => kvp.Value.IsRestored);
+                    return Contents.Sum(a => a.Value.ContentTotalSequenceNumber) == TotalSequenceNumber && Contents.All(kvp => kvp.Value.IsRestored);
                 }
 
                 return false;

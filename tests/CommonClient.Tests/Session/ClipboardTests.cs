@@ -132,6 +132,21 @@ namespace CommonClient.Tests.Session
             var extracted = Directory.CreateTempSubdirectory().FullName;
             Assert.True(viewerHost.FileUploadHelper.TryExtract(archive, extracted));
             Assert.Equal(File.ReadAllBytes(copiedFile), File.ReadAllBytes(Path.Combine(extracted, "photo.bin")));
+
+            // One copy holding two formats arrives as one clipboard with both.
+            var bitmap = Path.Combine(sharerHost.FileUploadHelper.Folder, "copied.bmp");
+            File.WriteAllBytes(bitmap, Enumerable.Range(0, 100000).Select(i => (byte)(i * 3)).ToArray());
+            sharer.TryGetClipboardContents(textFile, out var bothContents, out _);
+            bothContents.Contents.TryAdd(ClipboardContentType.Bitmap, new ClipboardContent(bothContents.Id, bitmap, ClipboardContentType.Bitmap));
+            sharer.ClipboardChanged(bothContents);
+            TestHost.WaitUntil(() => viewer.Updates.Count == 3);
+            viewer.Paste();
+            TestHost.WaitUntil(() => viewer.Received.Count >= 3);
+            Thread.Sleep(300);
+            Assert.Equal(3, viewer.Received.Count);
+            var both = viewer.Received[2].Contents;
+            Assert.Equal(text, File.ReadAllText(both[ClipboardContentType.Text].ContentFilePath, Encoding.Unicode));
+            Assert.Equal(File.ReadAllBytes(bitmap), File.ReadAllBytes(both[ClipboardContentType.Bitmap].ContentFilePath));
         }
 
         [Fact]
