@@ -32,7 +32,6 @@ public static class Program
 
         var computer = UserClient.currentComputerInfo;
         var relay = computer.NearestRelays.First();
-        SharerCredentials.MyRemoteSupportId = computer.RemoteSupportId;
         Console.WriteLine($"Remote support id {computer.RemoteSupportId}, relay {relay.Key}:{relay.Value}, shown as {UserClient.DisplayName}");
 
         var sharer = new Host("sharer", Role.Sharer, relay, computer.RemoteSupportId, "Example user", SharerCredentials.MyPassword);

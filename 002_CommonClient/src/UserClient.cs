@@ -454,6 +454,7 @@ namespace Common.Client
                 // Assign before Set so a thread released by WaitForCurrentComputerInfo reads the
                 // new value.
                 currentComputerInfo = responseComputer;
+                SharerCredentials.MyRemoteSupportId = responseComputer.RemoteSupportId;
                 currentComputerInfoLoadedEvent.Set();
             }
             catch (Exception ex)

@@ -376,9 +376,16 @@ namespace RemoteSupport.Stubs
             {
                 var infos = Body<WakeOnLanInfos>(c);
                 var computer = GetOrCreateComputer(machineId);
-                computer.WakeOnLan.IsEnabled = infos.IsEnabled;
-                computer.WakeOnLan.MacAddresses = infos.MacAddresses ?? computer.WakeOnLan.MacAddresses;
-                computer.WakeOnLan.IpAddress = c.Connection.RemoteIpAddress?.MapToIPv4().ToString();
+                // The client sends either its addresses or the switch, never both.
+                if (infos.MacAddresses != null)
+                {
+                    computer.WakeOnLan.MacAddresses = infos.MacAddresses;
+                    computer.WakeOnLan.IpAddress = c.Connection.RemoteIpAddress?.MapToIPv4().ToString();
+                }
+                else
+                {
+                    computer.WakeOnLan.IsEnabled = infos.IsEnabled;
+                }
                 foreach (var userComputer in userComputers.Where(x => x.RemoteSupportId == computer.RemoteSupportId))
                 {
                     userComputer.IsWakeOnLanEnabled = computer.WakeOnLan.IsEnabled;

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using CentralizedAPI.Responses;
 using Common.Client;
 using Common.Client.Helpers;
-using Common.Client.Models;
 using Common.Client.Settings;
 using Xunit;
 
@@ -40,7 +39,6 @@ namespace CommonClient.Tests.Central
 
             var userName = await Servers.SignInNewUser("frank");
             Assert.True(await UserClient.ClaimCurrentComputerAsync());
-            SharerCredentials.MyRemoteSupportId = computer.RemoteSupportId;
             Assert.Equal($"frank ({computer.RemoteSupportId})", UserClient.DisplayName);
 
             var relay = await UserClient.GetComputerRelayAsync(computer.RemoteSupportId);
@@ -50,8 +48,8 @@ namespace CommonClient.Tests.Central
             await UserClient.AddOrEditUserComputerAsync(new UserComputerResponse { RemoteSupportId = computer.RemoteSupportId, Name = "Mine" });
             Assert.True(await UserClient.NotifyUnattendedEnabledAsync(computer.RemoteSupportId, true));
             Assert.False(await UserClient.NotifyUnattendedEnabledAsync("000000000", true));
-            Assert.NotNull(await UserClient.UpdateCurrentComputerAddressesAsync());
             Assert.True(await UserClient.UpdateCurrentComputerWolEnabledAsync(false));
+            Assert.NotNull(await UserClient.UpdateCurrentComputerAddressesAsync());
 
             var saved = await UserClient.GetUserComputerAsync(computer.RemoteSupportId);
             Assert.True(saved.IsUnattendedEnabled);
