@@ -28,7 +28,8 @@ namespace CommonClient.Tests.Jobs
 
                 Lang.Current = "xx";
                 Assert.Equal("en", Lang.Current);
-                Assert.Equal("Welcome to " + Product.Name, Lang.Translate("V1", "Welcome"));
+                Assert.Equal("System", Lang.Translate("V1", "System"));
+                Assert.Equal("WELCOME", Lang.Translate("V1", "Welcome"));
             }
             finally
             {

@@ -47,13 +47,13 @@ namespace CommonClient.Tests.Session
             TestHost.WaitUntil(() => File.Exists(received));
             Assert.Equal(File.ReadAllBytes(report), File.ReadAllBytes(received));
             TestHost.WaitUntil(() => File.Exists(sharer.FileUploadHelper.GetFileUploadDestinationFilePath(Role.Sharer, "empty.log")));
-            viewer.WaitForChat("System: UPLOADCOMPLETEDFORFILE report.txt");
+            viewer.WaitForChat("System: Upload completed for file report.txt");
 
             var cancelled = new FileUploadManager(viewer.NetworkManager, new List<string> { NewFile("big.bin", 1000000) });
             cancelled.Cancel();
             cancelled.StartUploading();
             TestHost.WaitUntil(() => !cancelled.IsBusy);
-            viewer.WaitForChat("System: UPLOADCANCELLEDFORFILE big.bin");
+            viewer.WaitForChat("System: Upload cancelled for file big.bin");
             sharer.WaitFor<UploadMessage>(m => m.Action == UploadAction.Cancel);
             var notReceived = sharer.FileUploadHelper.GetFileUploadDestinationFilePath(Role.Sharer, "big.bin");
             Assert.False(File.Exists(notReceived));

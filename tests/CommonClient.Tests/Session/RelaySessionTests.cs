@@ -26,7 +26,7 @@ namespace CommonClient.Tests.Session
 
             using var intruder = TestHost.Connect(Role.Viewer, servers.Relay.Port, room, "Intruder", "wrong");
             Assert.Equal(CannotConnectReason.InvalidPassword, intruder.WaitFor<CannotConnectMessage>().Reason);
-            intruder.WaitForStatus("INVALIDPASSWORD");
+            intruder.WaitForStatus("Invalid password.");
 
             using var viewer = TestHost.Connect(Role.Viewer, servers.Relay.Port, room, "Viewer", "abcd");
             sharer.WaitForChat("Viewer has joined the room");
@@ -56,7 +56,7 @@ namespace CommonClient.Tests.Session
             sharer.WaitForChat("Second has joined the room");
             sharer.NetworkManager.Disconnect();
             Assert.False(secondViewer.WaitFor<SharerHasLeftMessage>().WillReconnect);
-            secondViewer.WaitForStatus("THELASTSHARERHASLEFTTHEROOM");
+            secondViewer.WaitForStatus("The last sharer has left the room.");
         }
 
         [Fact]
