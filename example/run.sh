@@ -8,7 +8,7 @@ dotnet build stubs/RelayStub/RelayStub.csproj -v quiet -nologo
 dotnet build stubs/CentralizedApiStub/CentralizedApiStub.csproj -v quiet -nologo
 
 logs=$(mktemp -d)
-trap 'kill $(jobs -p) 2>/dev/null || true' EXIT
+trap 'kill $(jobs -p) 2>/dev/null || true; wait' EXIT
 
 port_of() {
     for _ in $(seq 1 100); do

@@ -22,6 +22,7 @@ using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json;
 
 namespace RemoteSupport.Stubs
@@ -115,6 +116,11 @@ namespace RemoteSupport.Stubs
             stub.Port = new Uri(address).Port;
             return stub;
         }
+
+        /// <summary>
+        /// Completes when the application shuts down (TERM or Ctrl+C).
+        /// </summary>
+        public Task WaitForShutdownAsync() => app.WaitForShutdownAsync();
 
         public async ValueTask DisposeAsync()
         {

@@ -1,7 +1,6 @@
 // Stand-in for the central API (stubs/): not product code. See ApiStub.
 using System;
 using System.Linq;
-using System.Threading;
 
 namespace RemoteSupport.Stubs
 {
@@ -36,7 +35,7 @@ namespace RemoteSupport.Stubs
 
             stub.Log = Console.WriteLine;
             Console.WriteLine($"Central API stand-in listening on https://{stub.Hostname}");
-            Thread.Sleep(Timeout.Infinite);
+            stub.WaitForShutdownAsync().Wait();
         }
     }
 }
