@@ -875,10 +875,17 @@ namespace Common.Client
             // is sent before the socket closes below.
             foreach (var connectedPeer in Peers.Where(kvp => PeerStatus.Connected.Equals(kvp.Value.Status)))
             {
-                var endpoint = GetPeerEndpoint(connectedPeer.Value.Info);
-                if (endpoint != null)
+                try
                 {
-                    Listener?.Client?.SendTo(new EncryptedMessage(new WillDisconnectMessage()).GetRawMessage(), endpoint);
+                    var endpoint = GetPeerEndpoint(connectedPeer.Value.Info);
+                    if (endpoint != null)
+                    {
+                        Listener?.Client?.SendTo(new EncryptedMessage(new WillDisconnectMessage()).GetRawMessage(), endpoint);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    log($"Cannot send message to peer {connectedPeer.Value.Info.ClientId}: {ex.Message}");
                 }
             }
 

@@ -63,10 +63,6 @@ namespace Common.Client.Messages
                     receivedMessage = WillDisconnectMessage.GetMessage(message);
                     break;
 
-                case MessageType.Chat:
-                    receivedMessage = ChatMessage.GetMessage(message);
-                    break;
-
                 default:
                     Console.WriteLine("Received unknown direct message type: " + messageType);
                     break;

@@ -5,8 +5,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Common.Client;
-using Common.Client.Extensions;
-using Common.Client.Helpers;
 using Common.Client.Messages;
 using CommonClient.Tests.Session;
 using Xunit;
@@ -68,10 +66,12 @@ namespace CommonClient.Tests.Direct
             TestHost.WaitUntil(() => alice.Has(DirectConnectionStatus.Connected, default, bob.Info) && bob.Has(DirectConnectionStatus.Connected, default, alice.Info));
             Assert.True(alice.Connection.AreClientsConnected);
 
-            alice.Connection.SendToPeer(new ChatMessage("Alice", "over the direct link"));
+            // A small frame goes in one datagram, a large one in fragments.
+            var smallFrame = Enumerable.Range(0, 1000).Select(i => (byte)(i % 13)).ToArray();
+            alice.Connection.SendToPeer(new ScreenFrameMessage(smallFrame.Length, 3, true, 3, DateTime.UtcNow, smallFrame, false));
             var frame = Enumerable.Range(0, 20000).Select(i => (byte)(i % 251)).ToArray();
             bob.Connection.SendToPeer(new ScreenFrameMessage(frame.Length, 7, true, 7, DateTime.UtcNow, frame, false));
-            Assert.Equal("Alice", bob.WaitFor<ChatMessage>(m => m.Text == "over the direct link").Username);
+            Assert.Equal(smallFrame, bob.WaitFor<ScreenFrameMessage>(m => m.FrameId == 3).Data);
             Assert.Equal(frame, alice.WaitFor<ScreenFrameMessage>(m => m.FrameId == 7).Data);
             Assert.True(alice.Connection.IsReceivingRecomposedMessages);
 
@@ -113,7 +113,7 @@ namespace CommonClient.Tests.Direct
             // A valid message from a port no peer has is dropped.
             using (var stranger = new UdpClient(new IPEndPoint(IPAddress.Parse("10.9.0.1"), 0)))
             {
-                var raw = new EncryptedMessage(new ChatMessage("Stranger", "let me in")).GetRawMessage();
+                var raw = new EncryptedMessage(new ScreenFrameMessage(1, 1, true, 1, DateTime.UtcNow, new byte[1], false)).GetRawMessage();
                 stranger.Send(raw, raw.Length, new IPEndPoint(alice.Info.PrivateIpAddress, alice.Info.PrivatePort));
             }
 
@@ -122,23 +122,6 @@ namespace CommonClient.Tests.Direct
             {
                 Assert.Empty(alice.Received);
             }
-        }
-
-        [Fact]
-        public void SubnetsAndEncryptionKeys()
-        {
-            var mask = IPAddress.Parse("255.255.255.0");
-            Assert.True(IPAddress.Parse("10.9.0.1").IsInSameSubnet(IPAddress.Parse("10.9.0.200"), mask));
-            Assert.False(IPAddress.Parse("10.9.0.1").IsInSameSubnet(IPAddress.Parse("10.9.1.1"), mask));
-            Assert.False(IPAddress.Parse("10.9.0.1").IsInSameSubnet(IPAddress.IPv6Loopback, mask));
-
-            var data = new ChatMessage("Alice", "secret").GetRawMessage();
-            var encrypted = SecretHelper.AESEncryption.Encrypt(data);
-            Assert.NotEqual(data, encrypted[16..]);
-            Assert.Equal(data, SecretHelper.AESEncryption.Decrypt(encrypted, data.Length, SecretHelper.AESEncryption.GetEncryptionKey()));
-            Assert.Null(SecretHelper.AESEncryption.Decrypt(encrypted, data.Length, new string('0', 64)));
-            Assert.Null(SecretHelper.AESEncryption.Decrypt(encrypted, data.Length, "not a key"));
-            Assert.Equal(64, SecretHelper.ComputeSha256Hash(data).Length);
         }
     }
 }

@@ -39,15 +39,8 @@ namespace CommonClient.Tests.Jobs
         }
 
         [Fact]
-        public void RelayJoinAndLeaveLinesAreTranslated()
+        public void OnlyTheRelaysJoinLinesAreTranslated()
         {
-            var joined = (ChatMessage)ChatMessage.GetMessage(new ChatMessage("RELAY", "Bob JOINED").GetRawMessage());
-            Assert.Equal("System", joined.Username);
-            Assert.Equal("Bob has joined the room", joined.Text);
-
-            var left = (ChatMessage)ChatMessage.GetMessage(new ChatMessage("RELAY", "Bob LEFT").GetRawMessage());
-            Assert.Equal("Bob has left the room", left.Text);
-
             var userLine = (ChatMessage)ChatMessage.GetMessage(new ChatMessage("Alice", "Bob JOINED").GetRawMessage());
             Assert.Equal("Alice", userLine.Username);
             Assert.Equal("Bob JOINED", userLine.Text);

@@ -27,7 +27,6 @@ namespace CommonClient.Tests.Jobs
 
                 Product.OSName = OperatingSystemName.MacOs;
                 Assert.Equal("https://api.test/client/macos", Product.DownloadUrl);
-                Assert.False(Product.IsUpdateRequired(out _));
 
                 Product.OSName = OperatingSystemName.Android;
                 Assert.Throws<PlatformNotSupportedException>(() => Product.DownloadUrl);

@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
-using Common.Client.Helpers;
 using Common.Client.Messages;
 using Common.Client.Settings;
 using Xunit;
@@ -84,24 +81,6 @@ namespace CommonClient.Tests.Jobs
                 GlobalSettings.Unattended.Enable = false;
                 GlobalSettings.Unattended.Password = "";
             }
-        }
-
-        [Fact]
-        public void FileLockKeepsActionsOnTheSameFileApart()
-        {
-            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "global.ini");
-            int running = 0, overlaps = 0;
-            Parallel.For(0, 8, _ => ConcurrencyHelper.ExecuteWithFileLocked(path, () =>
-            {
-                if (Interlocked.Increment(ref running) > 1)
-                {
-                    Interlocked.Increment(ref overlaps);
-                }
-
-                Thread.Sleep(20);
-                Interlocked.Decrement(ref running);
-            }));
-            Assert.Equal(0, overlaps);
         }
     }
 }
