@@ -613,27 +613,28 @@ namespace Common.Client
             {
                 // Each peer gets its own work item, and its info goes in as state. A failed send
                 // to one peer is logged and does not stop the others.
-                ThreadPool.QueueUserWorkItem((state) =>
-                {
-                    var peerInfo = (PeerInfoMessage)state;
-                    try
-                    {
-                        var endpoint = GetPeerEndpoint(peerInfo);
-                        if (endpoint == null)
-                        {
-                            return;
-                        }
+                ThreadPool.QueueUserWorkItem((state) => SendToPeerNow((PeerInfoMessage)state, messagesToSend), peer.Value.Info);
+            }
+        }
 
-                        foreach (var messageToSend in messagesToSend)
-                        {
-                            Listener?.Client?.SendTo(new EncryptedMessage(messageToSend).GetRawMessage(), endpoint);
-                        }
-                    }
-                    catch(Exception ex)
-                    {
-                        log($"Cannot send message to peer {peerInfo.ClientId}: {ex.Message}");
-                    }
-                }, peer.Value.Info);
+        private void SendToPeerNow(PeerInfoMessage peerInfo, IEnumerable<GenericMessage> messagesToSend)
+        {
+            try
+            {
+                var endpoint = GetPeerEndpoint(peerInfo);
+                if (endpoint == null)
+                {
+                    return;
+                }
+
+                foreach (var messageToSend in messagesToSend)
+                {
+                    Listener?.Client?.SendTo(new EncryptedMessage(messageToSend).GetRawMessage(), endpoint);
+                }
+            }
+            catch(Exception ex)
+            {
+                log($"Cannot send message to peer {peerInfo.ClientId}: {ex.Message}");
             }
         }
         #endregion
@@ -875,18 +876,7 @@ namespace Common.Client
             // is sent before the socket closes below.
             foreach (var connectedPeer in Peers.Where(kvp => PeerStatus.Connected.Equals(kvp.Value.Status)))
             {
-                try
-                {
-                    var endpoint = GetPeerEndpoint(connectedPeer.Value.Info);
-                    if (endpoint != null)
-                    {
-                        Listener?.Client?.SendTo(new EncryptedMessage(new WillDisconnectMessage()).GetRawMessage(), endpoint);
-                    }
-                }
-                catch (Exception ex)
-                {
-                    log($"Cannot send message to peer {connectedPeer.Value.Info.ClientId}: {ex.Message}");
-                }
+                SendToPeerNow(connectedPeer.Value.Info, new GenericMessage[] { new WillDisconnectMessage() });
             }
 
             foreach (var peer in Peers)
