@@ -267,7 +267,7 @@ namespace Common.Client
                             var hash = SecretHelper.ComputeSha256Hash(message.GetRawMessage());
                             MessagesSha256ToBeAcknowledgedCache.TryAdd(hash, new KeyValuePair<Guid, DateTime>(connectedPeer.Key, DateTime.UtcNow));
 
-                            Listener?.Client?.SendTo(new EncryptedMessage(message).GetRawMessage(), endpoint);
+                            SendToPeerNow(connectedPeer.Value.Info, new GenericMessage[] { message });
                         }
                     }
                 }
@@ -316,7 +316,7 @@ namespace Common.Client
 
                             MessagesSha256ToBeAcknowledgedCache.TryAdd(hash, new KeyValuePair<Guid, DateTime>(peerId, DateTime.UtcNow));
 
-                            Listener?.Client?.SendTo(new EncryptedMessage(message).GetRawMessage(), endpoint);
+                            SendToPeerNow(connectedPeer.Value.Info, new GenericMessage[] { message });
                         }
                     }
                 }
@@ -373,7 +373,7 @@ namespace Common.Client
                             // the third timeout the peer is removed. The log prints the count plus
                             // one as the next attempt.
                             peer.ConnectionAttempt++;
-                            if (Peers[peerId].ConnectionAttempt < 3)
+                            if (peer.ConnectionAttempt < 3)
                             {
                                 log($"Peer {peerId} disconnected - retry connecting [attempt {peer.ConnectionAttempt + 1}]");
                                 peer.Status = PeerStatus.Connecting;
@@ -454,9 +454,9 @@ namespace Common.Client
 
         private void ProcessIncomingMessages()
         {
-            try
+            while (!ListenerCancellationTokenSource.IsCancellationRequested)
             {
-                while (!ListenerCancellationTokenSource.IsCancellationRequested)
+                try
                 {
                     // Take blocks until a datagram arrives. Cancelling the token makes it throw
                     // OperationCanceledException, which ends the loop.
@@ -512,13 +512,12 @@ namespace Common.Client
                         }
 
                         var peerId = peerIdKvp.Key;
-                        if (!Peers.ContainsKey(peerId))
+                        if (!Peers.TryGetValue(peerId, out var receivedPeer))
                         {
                             log($"Message received from an unknown peer [id: {peerId}]");
                             continue;
                         }
 
-                        var receivedPeer = Peers[peerId];
                         receivedPeer.LastAck = DateTime.UtcNow;
 
                         // Only the first ack moves a peer from Connecting to Connected, so the
@@ -576,14 +575,14 @@ namespace Common.Client
 
                     ProcessDirectMessage?.Invoke(message);
                 }
-            }
-            catch (OperationCanceledException)
-            {
-                log("Direct connection listener has been cancelled");
-            }
-            catch (Exception ex)
-            {
-                log($"An error occurred while processing incoming messages: {ex.Message}");
+                catch (OperationCanceledException)
+                {
+                    log("Direct connection listener has been cancelled");
+                }
+                catch (Exception ex)
+                {
+                    log($"An error occurred while processing incoming messages: {ex.Message}");
+                }
             }
         }
 
@@ -681,14 +680,22 @@ namespace Common.Client
 
                 while (IsListening && !ListenerCancellationTokenSource.IsCancellationRequested)
                 {
-                    // ReceiveFrom blocks. Close in Disconnect makes it throw, and the general
-                    // catch logs that as an error.
-                    var receivedLength = Listener.Client.ReceiveFrom(buffer, ref remoteEndpoint);
-                    var rawMessage = new byte[receivedLength];
-                    Buffer.BlockCopy(buffer, 0, rawMessage, 0, receivedLength);
+                    try
+                    {
+                        // ReceiveFrom blocks. Close in Disconnect makes it throw, and the general
+                        // catch logs that as an error. A socket error while still listening, such
+                        // as a reset from a closed port, is logged and the next receive goes on.
+                        var receivedLength = Listener.Client.ReceiveFrom(buffer, ref remoteEndpoint);
+                        var rawMessage = new byte[receivedLength];
+                        Buffer.BlockCopy(buffer, 0, rawMessage, 0, receivedLength);
 
-                    var senderIpEndpoint = (IPEndPoint)remoteEndpoint;
-                    IncomingMessages.TryAdd(new KeyValuePair<IPEndPoint, byte[]>(senderIpEndpoint, rawMessage));
+                        var senderIpEndpoint = (IPEndPoint)remoteEndpoint;
+                        IncomingMessages.TryAdd(new KeyValuePair<IPEndPoint, byte[]>(senderIpEndpoint, rawMessage));
+                    }
+                    catch (SocketException ex) when (IsListening)
+                    {
+                        log($"An error occurred while receiving on direct connections: {ex.Message}");
+                    }
                 }
 
                 log("Direct connection listener has been requested to stop - stopping new connection");

@@ -73,6 +73,9 @@ namespace Common.Client.Messages
             var sequenceNumber = GetSequenceNumber(message);
             var totalSequenceNumber = GetTotalSequenceNumber(message);
             var dataLength = GetDataLength(message);
+            if (dataLength < 0 || dataLength > message.Length - 86)
+                throw new ArgumentException("dataLength");
+
             var data = new byte[dataLength];
             Buffer.BlockCopy(message, 86, data, 0, dataLength);
             return new FragmentMessage(sha256, totalLength, sequenceNumber, totalSequenceNumber, data, dataLength);

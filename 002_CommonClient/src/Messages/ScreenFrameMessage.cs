@@ -66,6 +66,9 @@ namespace Common.Client.Messages
         public static GenericMessage GetMessage(byte[] message)
         {
             var frameLength = GetFrameLength(message);
+            if (frameLength < 0 || frameLength > message.Length - 32)
+                throw new ArgumentException("frameLength");
+
             var data = new byte[frameLength];
 
             var frameId = BitConverter.ToInt64(message, 2 + 4);

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Common.Client;
+using Common.Client.Helpers;
 using Common.Client.Messages;
 using CommonClient.Tests.Session;
 using Xunit;
@@ -122,6 +123,26 @@ namespace CommonClient.Tests.Direct
             {
                 Assert.Empty(alice.Received);
             }
+
+            // A peer that no send reaches (the namespace's broadcast address) does not stop hole
+            // punching, and a malformed message from a known peer does not stop the next one.
+            var unreachable = IPAddress.Parse("10.9.0.255");
+            alice.Connection.TryConnecting(new PeerInfoMessage(unreachable, 4000, unreachable, 4000, bob.Info.EncryptionKey, Guid.NewGuid()));
+            Thread.Sleep(1500);
+            using var insider = new UdpClient(new IPEndPoint(alice.Info.PrivateIpAddress, 0));
+            insider.Client.ReceiveTimeout = 5000;
+            var insiderPort = ((IPEndPoint)insider.Client.LocalEndPoint).Port;
+            alice.Connection.TryConnecting(new PeerInfoMessage(IPAddress.None, insiderPort, alice.Info.PrivateIpAddress, insiderPort, bob.Info.EncryptionKey, Guid.NewGuid()));
+            var aliceEndpoint = new IPEndPoint(IPAddress.Any, 0);
+            insider.Receive(ref aliceEndpoint);
+
+            var fragment = new FragmentMessage(new string('e', 64), 10, 0, 1, new byte[10], 10).GetRawMessage();
+            BitConverter.GetBytes(5000).CopyTo(fragment, 82);
+            var malformed = new EncryptedMessage(fragment.Length, SecretHelper.AESEncryption.Encrypt(fragment)).GetRawMessage();
+            var next = new EncryptedMessage(new ScreenFrameMessage(1, 5, true, 5, DateTime.UtcNow, new byte[1], false)).GetRawMessage();
+            insider.Send(malformed, malformed.Length, aliceEndpoint);
+            insider.Send(next, next.Length, aliceEndpoint);
+            alice.WaitFor<ScreenFrameMessage>(m => m.FrameId == 5);
         }
     }
 }
