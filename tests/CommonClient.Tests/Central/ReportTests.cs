@@ -33,9 +33,13 @@ namespace CommonClient.Tests.Central
             servers.Api.LoadSessions(sessionsFile);
 
             using (var sharer = TestHost.Connect(Role.Sharer, servers.Relay.Port, computer, "Sharer", "abcd"))
-            using (var viewer = TestHost.Connect(Role.Viewer, servers.Relay.Port, computer, "Viewer", "abcd"))
             {
-                sharer.WaitForChat("Viewer has joined the room");
+                using (var viewer = TestHost.Connect(Role.Viewer, servers.Relay.Port, computer, "Viewer", "abcd"))
+                {
+                    sharer.WaitForChat("Viewer has joined the room");
+                }
+
+                sharer.WaitForChat("Viewer has left the room");
             }
 
             TestHost.WaitUntil(() => UserClient.GetReport().Result.Count == 3);
