@@ -27,15 +27,13 @@ namespace Common.Client
         public static readonly int TrialDurationDays = 15;
 
         /// <summary>
-        /// The static constructor replaces the Windows initial value with MacOs, so OSName starts
-        /// as MacOs.
+        /// OSName starts as the system the program runs on: MacOs on macOS, else Windows.
         /// </summary>
         static Product()
         {
-            OSName = OperatingSystemName.MacOs;
-            // Relative to the working directory when the class first loads, not the executable's
-            // folder.
-            RemoteSupportVersionTextFilePath = Path.Combine(Environment.CurrentDirectory, "RemoteSupport-version.txt");
+            OSName = OperatingSystem.IsMacOS() ? OperatingSystemName.MacOs : OperatingSystemName.Windows;
+            // In the executable's folder, whatever the working directory.
+            RemoteSupportVersionTextFilePath = Path.Combine(AppContext.BaseDirectory, "RemoteSupport-version.txt");
         }
 
         /// <summary>

@@ -667,6 +667,7 @@ namespace Common.Client
                     // We just updated the machine login !
                     responseMessage = await client.SendAsync(CreateSignedMessage(HttpMethod.Get, uri));
                 }
+                responseMessage.EnsureSuccessStatusCode();
                 var responseString = await responseMessage.Content.ReadAsStringAsync();
 
                 userInfo = JsonConvert.DeserializeObject<ClientUserInfoResponse>(responseString);

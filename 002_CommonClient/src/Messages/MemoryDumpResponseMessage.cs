@@ -37,7 +37,7 @@ namespace Common.Client.Messages
             // Length
             Buffer.BlockCopy(BitConverter.GetBytes(length), 0, message, 2, 4);
 
-            // Dump length
+            // Dump length, its low 16 bits: the receiver takes the length from the message length
             message[6] = (byte)(dumpLength / 256);
             message[7] = (byte)(dumpLength % 256);
 
@@ -49,7 +49,7 @@ namespace Common.Client.Messages
 
         public static new GenericMessage GetMessage(byte[] message)
         {
-            var dumpLength = (message[6] * 256) + message[7];
+            var dumpLength = message.Length - 8;
             var dump = Encoding.UTF8.GetString(message, 8, dumpLength);
             return new MemoryDumpResponseMessage(dump);
         }

@@ -26,9 +26,11 @@ namespace Common.Client.Messages
         public override byte[] GetRawMessage()
         {
             int rawMessageLength = 4 + 2 + 1;
+            byte[] inputBytes = null;
             if (Key != null && Key.HasValue)
             {
-                rawMessageLength += 4 + 1;
+                inputBytes = Encoding.UTF8.GetBytes(Input);
+                rawMessageLength += 4 + inputBytes.Length;
             }
             var rawMessage = new byte[rawMessageLength];
             rawMessage[1] = 21;
@@ -37,7 +39,7 @@ namespace Common.Client.Messages
             if (Key != null && Key.HasValue)
             {
                 Buffer.BlockCopy(BitConverter.GetBytes((int)Key.Value), 0, rawMessage, 6 + 1, 4);
-                Buffer.BlockCopy(Encoding.UTF8.GetBytes(Input), 0, rawMessage, 6 + 1 + 4, 1);
+                Buffer.BlockCopy(inputBytes, 0, rawMessage, 6 + 1 + 4, inputBytes.Length);
             }
             return rawMessage;
         }
@@ -48,7 +50,7 @@ namespace Common.Client.Messages
             if (message.Length > 2 + 4 + 1)
             {
                 var key = (WindowsKeys)BitConverter.ToInt32(message, 6 + 1);
-                var input = Encoding.UTF8.GetString(message, 6 + 1 + 4, 1);
+                var input = Encoding.UTF8.GetString(message, 6 + 1 + 4, message.Length - (6 + 1 + 4));
                 return new SendCommandMessage(command, key, input);
             }
             else

@@ -126,6 +126,12 @@ namespace Common.Client.Models
                         content.ContentTotalSequenceNumber = (int)Math.Ceiling(content.Length / 65413f);
                         break;
                     case ClipboardContentType.FileDropList:
+                        // An earlier request already put the listed files in an archive.
+                        if (content.ContentTotalSequenceNumber > 0)
+                        {
+                            break;
+                        }
+
                         var files = System.Text.Encoding.Unicode.GetString(File.ReadAllBytes(content.ContentFilePath));
                         if (string.IsNullOrEmpty(files))
                         {

@@ -69,7 +69,7 @@ namespace Common.Client.Models
                 {
                     if (!Info.Role.Equals(ConnectionInfo.ConnectionRole.UnattendedSharer))
                     {
-                        throw new ApplicationException("Arguments used are invalid: " + string.Join(" ", Arguments));
+                        throw new ApplicationException("Arguments used are invalid: " + Arguments[i]);
                     }
                     continue;
                 }

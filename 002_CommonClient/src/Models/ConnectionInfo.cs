@@ -168,7 +168,7 @@ namespace Common.Client.Models
             info = new ConnectionInfo();
             try
             {
-                log.Debug("Arguments provided: " + string.Join(" ", args));
+                log.Debug("Number of arguments provided: " + args.Length);
                 if (args.Length == 0)
                 {
                     log.Debug("No program argument provided.");

@@ -67,7 +67,7 @@ namespace Common.Client.Models
                     stack.Push(i);
                 }
 
-                if (charArray[i] == '}')
+                if (charArray[i] == '}' && stack.Count > 0)
                 {
                     left = stack.Pop();
 

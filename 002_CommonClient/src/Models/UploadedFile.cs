@@ -64,7 +64,8 @@ namespace Common.Client.Models
                 return false;
             }
 
-            // If Length is 0, this is a container file ( = send all data at once)
+            // If Length is 0, this is a container file ( = send all data at once): its one part is
+            // written and gives the length
             if (Length > 0)
             {
                 if (message.FilePartData == null || message.FilePartLength < 0 ||
@@ -81,6 +82,11 @@ namespace Common.Client.Models
 
                 stream.Seek(position, SeekOrigin.Begin);
                 stream.Write(message.FilePartData, 0, message.FilePartLength);
+            }
+            else
+            {
+                stream.Write(message.FilePartData, 0, message.FilePartLength);
+                Length = message.FilePartLength;
             }
 
             currentLength += message.FilePartLength;

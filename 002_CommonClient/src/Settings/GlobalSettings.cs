@@ -150,7 +150,9 @@ namespace Common.Client.Settings
             }
             catch (Exception ex)
             {
-                log.Error("An error occurred while reloading global settings", ex);
+                // A file that could not be read is not overwritten with the defaults.
+                log.Error("An error occurred while reloading global settings - settings will not be saved", ex);
+                CanSave = false;
             }
         }
 

@@ -87,6 +87,14 @@ namespace CommonClient.Tests.Central
             await UserClient.RefreshUserInfoAsync();
             Assert.Equal(string.Empty, UserClient.userInfo.UserName);
             Assert.False(UserClient.IsAdministrationMode);
+
+            // An error answer keeps the user info, and waiters keep waiting.
+            Common.Client.Api.Hostname = servers.Api.Hostname + "/missing";
+            await UserClient.RefreshUserInfoAsync();
+            Common.Client.Api.Hostname = servers.Api.Hostname;
+            Assert.NotNull(UserClient.userInfo);
+            Assert.False(UserClient.WaitForUserInfo(0));
+            await UserClient.RefreshUserInfoAsync();
         }
 
         [Fact]

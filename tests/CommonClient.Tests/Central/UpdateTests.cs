@@ -18,7 +18,7 @@ namespace CommonClient.Tests.Central
         [Fact]
         public void UpdateIsNeededWhenANewerVersionIsServed()
         {
-            var versionFile = Path.Combine(Environment.CurrentDirectory, "RemoteSupport-version.txt");
+            var versionFile = Path.Combine(AppContext.BaseDirectory, "RemoteSupport-version.txt");
             var system = Product.OSName;
             File.WriteAllText(versionFile, "1.2.0.0");
             try

@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using Common.Client.Models;
+using log4net;
+using log4net.Appender;
+using log4net.Config;
 using Xunit;
 
 namespace CommonClient.Tests.Jobs
@@ -52,7 +55,14 @@ namespace CommonClient.Tests.Jobs
 
             var unattended = new CommandLineArguments(new[] { "remotesupport://relay.test/share-unattended/ROOM" });
             Assert.Equal(ConnectionInfo.ConnectionRole.UnattendedSharer, unattended.Info.Role);
-            Assert.Throws<ApplicationException>(() => new CommandLineArguments(new[] { "remotesupport://relay.test/view/ROOM" }));
+
+            // The refused link's passwords are neither logged nor put in the exception.
+            var logged = new MemoryAppender();
+            BasicConfigurator.Configure(LogManager.GetRepository(typeof(ConnectionInfo).Assembly), logged);
+            var refused = Assert.Throws<ApplicationException>(() => new CommandLineArguments(new[] { "remotesupport://relay.test/view/ROOM", "Bob", "/password", "Pwd" }));
+            LogManager.ResetConfiguration(typeof(ConnectionInfo).Assembly);
+            Assert.DoesNotContain("Pwd", refused.Message);
+            Assert.DoesNotContain(logged.GetEvents(), e => e.RenderedMessage.Contains("Pwd"));
         }
     }
 }

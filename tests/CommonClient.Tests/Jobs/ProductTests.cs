@@ -5,6 +5,7 @@ using Xunit;
 
 namespace CommonClient.Tests.Jobs
 {
+    [Collection("servers")]
     public class ProductTests
     {
         [Fact]
@@ -13,6 +14,7 @@ namespace CommonClient.Tests.Jobs
             var name = Product.Name;
             var system = Product.OSName;
             var hostname = Api.Hostname;
+            Assert.Equal(OperatingSystemName.Windows, system);
             try
             {
                 Api.Hostname = "api.test";
@@ -42,7 +44,7 @@ namespace CommonClient.Tests.Jobs
         [Fact]
         public void CurrentVersionIsReadFromTheVersionFile()
         {
-            var path = Path.Combine(Environment.CurrentDirectory, "RemoteSupport-version.txt");
+            var path = Path.Combine(AppContext.BaseDirectory, "RemoteSupport-version.txt");
             File.WriteAllText(path, "2.5.1.0\r\n");
             Assert.Equal("2.5.1.0", Product.CurrentVersion);
             File.Delete(path);

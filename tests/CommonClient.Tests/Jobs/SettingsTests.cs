@@ -47,6 +47,12 @@ namespace CommonClient.Tests.Jobs
                 // A password stored for another machine does not decrypt.
                 GlobalSettings.MachineId = "machine-2";
                 Assert.Equal(string.Empty, GlobalSettings.SharerPassword);
+
+                // A file that cannot be read is left as it is.
+                File.WriteAllText(GlobalSettings.FilePath, "[Global]\r\nnot a setting\r\n", Encoding.Unicode);
+                GlobalSettings.Reload();
+                GlobalSettings.Lang = "de";
+                Assert.Equal("[Global]\r\nnot a setting\r\n", File.ReadAllText(GlobalSettings.FilePath, Encoding.Unicode));
             }
             finally
             {

@@ -64,6 +64,7 @@ namespace CommonClient.Tests.Jobs
             Assert.Contains("{FileLine|/no/such/file|1}", error);
 
             Assert.False(SharerInfoParamParser.IsValidFormat(@"[S]" + "\r\nK={Registry|HKEY_CURRENT_USER\\X|Y}\r\n", out _));
+            Assert.True(SharerInfoParamParser.IsValidFormat("[S]\r\nK=a}b\r\n", out _));
             Assert.False(SharerInfoParamParser.IsValidFormat("[S\r\nK=V\r\n", out var iniError));
             Assert.Contains("cannot parse as an ini file", iniError);
 

@@ -133,6 +133,12 @@ namespace CommonClient.Tests.Session
             Assert.True(viewerHost.FileUploadHelper.TryExtract(archive, extracted));
             Assert.Equal(File.ReadAllBytes(copiedFile), File.ReadAllBytes(Path.Combine(extracted, "photo.bin")));
 
+            // A second paste of the same files gets the same archive.
+            viewer.Paste();
+            TestHost.WaitUntil(() => viewer.Received.Count == 3);
+            var again = viewer.Received[2].Contents[ClipboardContentType.FileDropList].ContentFilePath;
+            Assert.Equal(File.ReadAllBytes(archive), File.ReadAllBytes(again));
+
             // One copy holding two formats arrives as one clipboard with both.
             var bitmap = Path.Combine(sharerHost.FileUploadHelper.Folder, "copied.bmp");
             File.WriteAllBytes(bitmap, Enumerable.Range(0, 100000).Select(i => (byte)(i * 3)).ToArray());
@@ -141,10 +147,10 @@ namespace CommonClient.Tests.Session
             sharer.ClipboardChanged(bothContents);
             TestHost.WaitUntil(() => viewer.Updates.Count == 3);
             viewer.Paste();
-            TestHost.WaitUntil(() => viewer.Received.Count >= 3);
+            TestHost.WaitUntil(() => viewer.Received.Count >= 4);
             Thread.Sleep(300);
-            Assert.Equal(3, viewer.Received.Count);
-            var both = viewer.Received[2].Contents;
+            Assert.Equal(4, viewer.Received.Count);
+            var both = viewer.Received[3].Contents;
             Assert.Equal(text, File.ReadAllText(both[ClipboardContentType.Text].ContentFilePath, Encoding.Unicode));
             Assert.Equal(File.ReadAllBytes(bitmap), File.ReadAllBytes(both[ClipboardContentType.Bitmap].ContentFilePath));
         }

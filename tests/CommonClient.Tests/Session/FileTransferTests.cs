@@ -94,6 +94,14 @@ namespace CommonClient.Tests.Session
             }
 
             Assert.False(File.Exists(destination + ".2.pending"));
+
+            // A container announced with no length comes in one part.
+            using (var container = new UploadedFile(10, "files#RS.tar.gz", 0, destination + ".3"))
+            {
+                Assert.True(container.AppendData(new UploadFileMessage(10, 1, data[..100], 100)));
+            }
+
+            Assert.Equal(data[..100], File.ReadAllBytes(destination + ".3"));
         }
     }
 }
