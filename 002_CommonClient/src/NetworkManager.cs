@@ -313,7 +313,7 @@ namespace Common.Client
             // counter is updated under the same lock.
             lock (lockSend)
             {
-                if (Stream.CanWrite)
+                if (Stream?.CanWrite == true)
                 {
                     try
                     {

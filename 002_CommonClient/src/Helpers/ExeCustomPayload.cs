@@ -61,7 +61,7 @@ namespace Common.Client.Helpers
             UInt32 offset = 0;
             long locationOfCertificateTableEntry = 0;
 
-            using (BinaryReader br = new BinaryReader(File.Open(sourceFilePath, FileMode.Open)))
+            using (BinaryReader br = new BinaryReader(File.OpenRead(sourceFilePath)))
             {
                 #region FindPeHeaderStart
 
@@ -162,7 +162,7 @@ namespace Common.Client.Helpers
             }
             try
             {
-                using (BinaryReader br = new BinaryReader(File.Open(sourceFilePath, FileMode.Open)))
+                using (BinaryReader br = new BinaryReader(File.OpenRead(sourceFilePath)))
                 {
                     br.BaseStream.Position = locationOfCertificateTableEntry;
                     var blobBytes = br.ReadBytes(BlobSize - 1);

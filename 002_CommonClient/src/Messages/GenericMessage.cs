@@ -288,7 +288,7 @@ namespace Common.Client.Messages
 
             // Get the common header
             var commonHeader = new byte[6];
-            bytesRead = sslStream.Read(commonHeader, 0, 6); // opcode + length
+            bytesRead = sslStream.ReadAtLeast(commonHeader, 6, false); // opcode + length
 
             if (bytesRead != 6)
             {

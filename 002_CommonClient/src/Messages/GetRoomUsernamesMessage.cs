@@ -62,7 +62,8 @@ namespace Common.Client.Messages
             var roomUsernamesLength = (message[7] * 256) + message[8];
 
             var roomUsernames = System.Text.Encoding.UTF8.GetString(message, 9, roomUsernamesLength);
-            var roomUsernameList = roomUsernames.Split(new char[] { Delimiter }).ToList();
+            // A single NUL byte stands for no list
+            var roomUsernameList = roomUsernames == "\0" ? null : roomUsernames.Split(new char[] { Delimiter }).ToList();
 
             return new GetRoomUsernamesMessage(reason, roomUsernameList);
         }

@@ -1,5 +1,6 @@
 using Common.Client.Helpers;
 using System;
+using System.Collections.Generic;
 
 namespace Common.Client.Messages
 {
@@ -8,6 +9,7 @@ namespace Common.Client.Messages
         private int Length;
         private int CurrentSequenceRestoredNumber;
         private int TotalSequenceNumber;
+        private readonly HashSet<int> RestoredSequenceNumbers = new HashSet<int>();
         internal byte[] Data;
         internal string Sha256;
 
@@ -49,7 +51,11 @@ namespace Common.Client.Messages
 
             var beginAt = sequenceNumber * FragmentMessage.MaxDataLength;
             Buffer.BlockCopy(fragmentMessage.Data, 0, Data, beginAt, dataLength);
-            CurrentSequenceRestoredNumber++;
+            // A fragment received twice counts once.
+            if (RestoredSequenceNumbers.Add(sequenceNumber))
+            {
+                CurrentSequenceRestoredNumber++;
+            }
         }
 
         internal bool Verify()

@@ -20,7 +20,7 @@ namespace Common.Client.Messages
 
         public PeerInfoMessage(IPAddress publicIpAddress, int publicPort, IPAddress privateIpAddress, int privatePort, string encryptionKey, Guid? clientId = default)
         {
-            if (PublicIpAddress != null)
+            if (publicIpAddress != null)
             {
                 PublicIpAddress = publicIpAddress;
             }

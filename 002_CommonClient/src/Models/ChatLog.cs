@@ -47,13 +47,13 @@ namespace Common.Client.Models
         public bool AddTranslation(TranslatedChatMessage translatedChatMessage)
         {
             // There is a problem here that it may be possible the translation arrives before the original message 
-            if (!ChatLines.ContainsKey(translatedChatMessage.Id))
+            if (!ChatLines.TryGetValue(translatedChatMessage.Id, out var chatLine))
             {
                 errorLogger?.Invoke($"Cannot add translated text [value: {translatedChatMessage.Text}] to line [id: {translatedChatMessage.Id}]");
                 return false;
             }
 
-            return ChatLines[translatedChatMessage.Id].TranslatedText.TryAdd(translatedChatMessage.EnglishLanguageName, translatedChatMessage.Text);
+            return chatLine.TranslatedText.TryAdd(translatedChatMessage.EnglishLanguageName, translatedChatMessage.Text);
         }
 
         /// <summary>

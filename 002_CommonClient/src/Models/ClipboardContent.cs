@@ -105,6 +105,7 @@ namespace Common.Client.Models
             var tempFile = Path.GetTempFileName();
             if (Type.Equals(ClipboardContentType.FileDropList))
             {
+                File.Delete(tempFile);
                 tempFile += "#RS.tar.gz";
             }
             ContentFilePath = tempFile;

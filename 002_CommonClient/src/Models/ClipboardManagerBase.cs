@@ -211,11 +211,13 @@ namespace Common.Client.Models
             // no cancel message can reach.
             this.ClipboardRequestsCancellationTokens.TryAdd(askForClipboardMessage.RequestId, requestCancellationTokenSource);
 
-            // asynchronously send clipboard fragments
+            // asynchronously send clipboard fragments, of the contents prepared above even if the
+            // clipboard changes before the work item runs
+            var clipboardContents = this.CurrentClipboardContents.Value;
             ThreadPool.QueueUserWorkItem((state) =>
             {
                 // send clipboard text in multiple packets if it is too heavy to send at once
-                foreach (ClipboardFragmentMessage clipboardFragment in this.CurrentClipboardContents.Value.GetFragmentMessages())
+                foreach (ClipboardFragmentMessage clipboardFragment in clipboardContents.GetFragmentMessages())
                 {
                     // Cancellation is checked per fragment, so at most the fragment in flight is
                     // sent after a cancel.

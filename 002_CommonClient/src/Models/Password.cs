@@ -63,7 +63,7 @@ namespace Common.Client.Models
             }
 
             var password = new StringBuilder(charNumber);
-            var random = RandomNumberGenerator.Create();
+            using var random = RandomNumberGenerator.Create();
             if (mustContainLowercase && !canContainLowercase)
             {
                 return string.Empty;
@@ -105,6 +105,11 @@ namespace Common.Client.Models
                 allowedChars.AddRange(SpecialChars.ToCharArray().ToList());
             }
 
+            if (allowedChars.Count == 0)
+            {
+                return string.Empty;
+            }
+
             var generatedPasswordIsCorrect = false;
 
 
@@ -117,7 +122,7 @@ namespace Common.Client.Models
                 }
 
                 if (
-                    !((mustContainLowercase && !password.ToString().Any(char.IsLower)) ||
+                    !((mustContainLowercase && !password.ToString().Any(c => LowercaseChars.Contains(c))) ||
                       (mustContainUppercase && !password.ToString().Any(char.IsUpper)) ||
                       (mustContainNumbers && !password.ToString().Any(char.IsNumber)) ||
                       (mustContainSpecialChars && !password.ToString().Any(c => SpecialChars.Contains(c))))

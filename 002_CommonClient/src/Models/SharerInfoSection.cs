@@ -14,7 +14,7 @@ namespace Common.Client.Models
 
         public int GetMaxKeyLength()
         {
-            return SharerInfoSectionParam.Select(sectionParam => sectionParam.Key.Length).Max();
+            return SharerInfoSectionParam.Select(sectionParam => sectionParam.Key.Length).DefaultIfEmpty().Max();
         }
     }
 }
