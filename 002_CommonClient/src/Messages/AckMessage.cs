@@ -22,7 +22,7 @@ namespace Common.Client.Messages
 
             // Opcode
             message[0] = 0;
-            message[1] = 100;
+            message[1] = (byte)MessageType.P2PAck;
 
             // Length
             Buffer.BlockCopy(BitConverter.GetBytes(length), 0, message, 2, 4);

@@ -20,7 +20,7 @@ namespace Common.Client.Messages
 		{
 			var messageLength = 26;
 			var message = new byte[messageLength];
-			message[1] = 151;
+			message[1] = (byte)MessageType.CaptureInitializationMessage;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageLength), 0, message, 2, 4);
 
 			Buffer.BlockCopy(BitConverter.GetBytes(ScreenSharedIndex), 0, message, 6, 4);

@@ -16,7 +16,7 @@ namespace Common.Client.Messages
 		{
 			var messageLength = 7;
 			var message = new byte[messageLength];
-			message[1] = 150;
+			message[1] = (byte)MessageType.ChangeCaptureState;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageLength), 0, message, 2, 4);
 
 			message[6] = DoCapture ? (byte)1 : (byte)0;

@@ -39,7 +39,7 @@ namespace Common.Client.Messages
 
             // Opcode
             message[0] = 0;
-            message[1] = 39;
+            message[1] = (byte)MessageType.ClipboardFragment;
 
             // Length
             Buffer.BlockCopy(BitConverter.GetBytes(length), 0, message, 2, 4);

@@ -25,7 +25,7 @@ namespace Common.Client.Messages
 
             // Opcode
             message[0] = 0;
-            message[1] = 38;
+            message[1] = (byte)MessageType.CustomizationInfo;
 
             // Length
             Buffer.BlockCopy(BitConverter.GetBytes(length), 0, message, 2, 4);

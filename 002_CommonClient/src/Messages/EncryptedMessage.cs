@@ -51,7 +51,7 @@ namespace Common.Client.Messages
 
             // Opcode
             message[0] = 0;
-            message[1] = 32;
+            message[1] = (byte)MessageType.Encrypted;
 
             // Length
             System.Buffer.BlockCopy(BitConverter.GetBytes(length), 0, message, 2, 4);

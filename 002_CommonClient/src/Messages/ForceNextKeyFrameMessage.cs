@@ -17,7 +17,7 @@ namespace Common.Client.Messages
 
             // Opcode
             message[0] = 0;
-            message[1] = 33;
+            message[1] = (byte)MessageType.ForceNextKeyFrameMessage;
 
             // Length
             Buffer.BlockCopy(BitConverter.GetBytes(length), 0, message, 2, 4);

@@ -30,7 +30,7 @@ namespace Common.Client.Messages
         public override byte[] GetRawMessage()
         {
             var rawMessage = new byte[86 + DataLength];
-            rawMessage[1] = 31;
+            rawMessage[1] = (byte)MessageType.Fragment;
             Buffer.BlockCopy(BitConverter.GetBytes(rawMessage.Length), 0, rawMessage, 2, 4);
             Buffer.BlockCopy(Encoding.ASCII.GetBytes(Sha256), 0, rawMessage, 6, 64);
             Buffer.BlockCopy(BitConverter.GetBytes(TotalLength), 0, rawMessage, 70, 4);

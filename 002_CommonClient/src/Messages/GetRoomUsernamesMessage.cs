@@ -37,7 +37,7 @@ namespace Common.Client.Messages
 
             // Opcode
             message[0] = 0;
-            message[1] = 11;
+            message[1] = (byte)MessageType.GetRoomUsernames;
 
             // Length
             Buffer.BlockCopy(BitConverter.GetBytes(length), 0, message, 2, 4);

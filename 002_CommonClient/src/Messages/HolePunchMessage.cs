@@ -22,7 +22,7 @@ namespace Common.Client.Messages
         {
             var length = 4 + 2 + HolePunchId.ToByteArray().Length;
             var rawMessage = new byte[length];
-            rawMessage[1] = 102;
+            rawMessage[1] = (byte)MessageType.P2PHolePunch;
             Buffer.BlockCopy(BitConverter.GetBytes(length), 0, rawMessage, 2, 4);
             Buffer.BlockCopy(HolePunchId.ToByteArray(), 0, rawMessage, 6, 16);
             return rawMessage;

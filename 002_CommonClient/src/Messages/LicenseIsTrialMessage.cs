@@ -20,7 +20,7 @@ namespace Common.Client.Messages
 
             // Opcode
             message[0] = 0;
-            message[1] = 24;
+            message[1] = (byte)MessageType.LicenseIsTrial;
             
             // Length
             Buffer.BlockCopy(BitConverter.GetBytes(length), 0, message, 2, 4);

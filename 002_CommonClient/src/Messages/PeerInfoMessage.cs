@@ -47,7 +47,7 @@ namespace Common.Client.Messages
 
             int rawMessageLength = 4 + 2 + 16 + publicIpBytes.Length + privateIpBytes.Length + 64 + 4 + 4 + 4;
             var rawMessage = new byte[rawMessageLength];
-            rawMessage[1] = 28;
+            rawMessage[1] = (byte)MessageType.PeerInfo;
             Buffer.BlockCopy(BitConverter.GetBytes(rawMessageLength), 0, rawMessage, 2, 4);
             rawMessage[6] = (byte)(publicIpBytes.Length / 256);
             rawMessage[7] = (byte)(publicIpBytes.Length % 256);

@@ -20,7 +20,7 @@ namespace Common.Client.Messages
         {
             var length = 4 + 2 + 1 + ClientId.ToByteArray().Length;
             var rawMessage = new byte[length];
-            rawMessage[1] = 29;
+            rawMessage[1] = (byte)MessageType.PeerUpdateStatus;
             Buffer.BlockCopy(BitConverter.GetBytes(length), 0, rawMessage, 2, 4);
             rawMessage[6] = IsConnected ? (byte)1 : (byte)0;
             Buffer.BlockCopy(ClientId.ToByteArray(), 0, rawMessage, 7, ClientId.ToByteArray().Length);

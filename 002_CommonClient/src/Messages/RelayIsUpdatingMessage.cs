@@ -16,7 +16,7 @@ namespace Common.Client.Messages
         {
             var length = 4 + 2;
             var rawMessage = new byte[length];
-            rawMessage[1] = 71;
+            rawMessage[1] = (byte)MessageType.RelayIsUpdating;
             Buffer.BlockCopy(BitConverter.GetBytes(length), 0, rawMessage, 2, 4);
             return rawMessage;
         }

@@ -42,7 +42,7 @@ namespace Common.Client.Messages
             var rawMessageLength = 4 + 2 + 1 + 1 + 2 + 2 + 16 + adminUsernameBytes.Length + adminPasswordBytes.Length;
 
             var rawMessage = new byte[rawMessageLength];
-            rawMessage[1] = 27;
+            rawMessage[1] = (byte)MessageType.RerunAsAdmin;
 
             Buffer.BlockCopy(BitConverter.GetBytes(rawMessageLength), 0, rawMessage, 2, 4);
 

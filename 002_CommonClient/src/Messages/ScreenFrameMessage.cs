@@ -47,7 +47,7 @@ namespace Common.Client.Messages
             var sentTimeTicksBytes = BitConverter.GetBytes(SentTime.Ticks);
             var length = 32 + FrameLength;
             var rawMessage = new byte[length];
-            rawMessage[1] = 3;
+            rawMessage[1] = (byte)MessageType.ScreenFrame;
             Buffer.BlockCopy(BitConverter.GetBytes(length), 0, rawMessage, 2, 4);
             Buffer.BlockCopy(BitConverter.GetBytes(FrameId), 0, rawMessage, 2 + 4, 8);
             rawMessage[2 + 4 + 8] = IsKeyFrame ? (byte)1 : (byte)0;

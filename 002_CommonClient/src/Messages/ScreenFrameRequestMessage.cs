@@ -17,7 +17,7 @@ namespace Common.Client.Messages
         {
             var length = 4 + 2 + 8;
             var rawMessage = new byte[length];
-            rawMessage[1] = 4;
+            rawMessage[1] = (byte)MessageType.ScreenFrameRequest;
             Buffer.BlockCopy(BitConverter.GetBytes(length), 0, rawMessage, 2, 4);
             Buffer.BlockCopy(BitConverter.GetBytes(FrameId), 0, rawMessage, 2 + 4, 8);
             return rawMessage;

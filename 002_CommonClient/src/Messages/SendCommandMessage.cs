@@ -33,7 +33,7 @@ namespace Common.Client.Messages
                 rawMessageLength += 4 + inputBytes.Length;
             }
             var rawMessage = new byte[rawMessageLength];
-            rawMessage[1] = 21;
+            rawMessage[1] = (byte)MessageType.SendCommand;
             Buffer.BlockCopy(BitConverter.GetBytes(rawMessageLength), 0, rawMessage, 2, 4);
             rawMessage[6] = (byte)Command;
             if (Key != null && Key.HasValue)

@@ -41,7 +41,7 @@ namespace Common.Client.Messages
 
             var rawMessageLength = 4 + 2 + 1 + 1 + 2 * 4 + 4 + displayNameBytes.Length + roomIdBytes.Length + machineUsernameBytes.Length + machineFingerprintBytes.Length + 4 + 2 + englishLanguageNameUsedBytes.Length;
             var rawMessage = new byte[rawMessageLength];
-            rawMessage[1] = 1;
+            rawMessage[1] = (byte)MessageType.SharerConnection;
             Buffer.BlockCopy(BitConverter.GetBytes(rawMessageLength), 0, rawMessage, 2, 4);
             rawMessage[6] = 2;
             rawMessage[7] = (byte)(IsUnattended ? 1 : 0);

@@ -26,7 +26,7 @@ namespace Common.Client.Messages
         {
             var length = 4 + 2 + 1;
             var rawMessage = new byte[length];
-            rawMessage[1] = 17;
+            rawMessage[1] = (byte)MessageType.SharerHasLeft;
             Buffer.BlockCopy(BitConverter.GetBytes(length), 0, rawMessage, 2, 4);
             rawMessage[6] = WillReconnect ? (byte)1 : (byte)0;
             return rawMessage;

@@ -27,7 +27,7 @@ namespace Common.Client.Messages
             var infoBytes = Encoding.UTF8.GetBytes(SharerInfo);
             var rawMessageLength = 4 + 2 + 1 + 1 + infoBytes.Length + 1 + 2 + ViewerClientId.ToByteArray().Length;
             var rawMessage = new byte[rawMessageLength];
-            rawMessage[1] = 12;
+            rawMessage[1] = (byte)MessageType.SharerInfo;
             Buffer.BlockCopy(BitConverter.GetBytes(rawMessageLength), 0, rawMessage, 2, 4);
             rawMessage[6] = (byte)SharerInfoMessageType;
             rawMessage[6 + 1] = (byte)(IsSystemHelperConnected ? 1 : 0);

@@ -24,7 +24,7 @@ namespace Common.Client.Messages
         {
             var length = 4 + 2 + 1 + 4 + 4 + 1;
             var rawMessage = new byte[length];
-            rawMessage[1] = 13;
+            rawMessage[1] = (byte)MessageType.SharerMouse;
             Buffer.BlockCopy(BitConverter.GetBytes(length), 0, rawMessage, 2, 4);
             rawMessage[6] = (byte)CursorType;
             var widthBytes = BitConverter.GetBytes(PourcentageWidth);

@@ -45,7 +45,7 @@ namespace Common.Client.Messages
 		{
 			var messageLength = 7;
 			var message = new byte[messageLength];
-			message[1] = 18;
+			message[1] = (byte)MessageType.SharerSessionSwitch;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageLength), 0, message, 2, 4);
 
 			message[6] = (byte)Reason;

@@ -22,7 +22,7 @@ namespace Common.Client.Messages
 			var bytesText = Encoding.UTF8.GetBytes(Text);
 			var messageLength = 24 + bytesText.Length;
 			var message = new byte[messageLength];
-			message[1] = 154;
+			message[1] = (byte)MessageType.ShortTextClipboard;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageLength), 0, message, 2, 4);
 
 			message[6] = (byte)(bytesText.Length / 256);

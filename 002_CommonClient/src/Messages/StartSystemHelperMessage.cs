@@ -38,7 +38,7 @@ namespace Common.Client.Messages
 			var bytesSecret = Encoding.UTF8.GetBytes(Secret);
 			var messageLength = 36 + bytesRoomId.Length + bytesSecret.Length;
 			var message = new byte[messageLength];
-			message[1] = 34;
+			message[1] = (byte)MessageType.StartSystemHelper;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageLength), 0, message, 2, 4);
 
 			message[6] = IsResponse ? (byte)1 : (byte)0;

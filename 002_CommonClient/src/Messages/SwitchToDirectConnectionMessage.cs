@@ -17,7 +17,7 @@ namespace Common.Client.Messages
         {
             var length = 4 + 2 + 1;
             var rawMessage = new byte[length];
-            rawMessage[1] = 30;
+            rawMessage[1] = (byte)MessageType.SwitchToDirectConnection;
             Buffer.BlockCopy(BitConverter.GetBytes(length), 0, rawMessage, 2, 4);
             rawMessage[6] = DoSwitch ? (byte)1 : (byte)0;
             return rawMessage;

@@ -14,7 +14,7 @@ namespace Common.Client.Messages
 			var bytesSecret = Encoding.UTF8.GetBytes(Secret);
 			var messageLength = 8 + bytesSecret.Length;
 			var message = new byte[messageLength];
-			message[1] = 152;
+			message[1] = (byte)MessageType.SystemHelperAuthentication;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageLength), 0, message, 2, 4);
 
 			message[6] = (byte)(bytesSecret.Length / 256);

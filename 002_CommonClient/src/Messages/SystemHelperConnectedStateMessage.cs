@@ -13,7 +13,7 @@ namespace Common.Client.Messages
 		{
 			var messageLength = 7;
 			var message = new byte[messageLength];
-			message[1] = 153;
+			message[1] = (byte)MessageType.SystemHelperConnectedState;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageLength), 0, message, 2, 4);
 
 			message[6] = IsConnected ? (byte)1 : (byte)0;

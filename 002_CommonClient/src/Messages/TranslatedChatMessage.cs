@@ -23,7 +23,7 @@ namespace Common.Client.Messages
 			var bytesText = Encoding.UTF8.GetBytes(Text);
 			var messageLength = 26 + bytesLanguageName.Length + bytesText.Length;
 			var message = new byte[messageLength];
-			message[1] = 35;
+			message[1] = (byte)MessageType.TranslatedChat;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageLength), 0, message, 2, 4);
 
 			message[6] = (byte)(bytesLanguageName.Length / 256);

@@ -40,7 +40,7 @@ namespace Common.Client.Messages
 			var bytesWorkingDirectory = Encoding.UTF8.GetBytes(WorkingDirectory);
 			var messageLength = 35 + bytesClientId.Length + bytesText.Length + bytesWorkingDirectory.Length;
 			var message = new byte[messageLength];
-			message[1] = 68;
+			message[1] = (byte)MessageType.UnattendedCommandEvent;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageLength), 0, message, 2, 4);
 
 			message[6] = 2;

@@ -24,7 +24,7 @@ namespace Common.Client.Messages
 			var bytesMachineFingerprint = Encoding.UTF8.GetBytes(MachineFingerprint);
 			var messageLength = 14 + bytesComputerName.Length + bytesUnattendedId.Length + bytesMachineFingerprint.Length;
 			var message = new byte[messageLength];
-			message[1] = 65;
+			message[1] = (byte)MessageType.UnattendedInitialization;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageLength), 0, message, 2, 4);
 
 			message[6] = 2;

@@ -11,7 +11,7 @@ namespace Common.Client.Messages
 		{
 			var messageLength = 7;
 			var message = new byte[messageLength];
-			message[1] = 66;
+			message[1] = (byte)MessageType.UnattendedKeepAlive;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageLength), 0, message, 2, 4);
 
 			message[6] = 2;

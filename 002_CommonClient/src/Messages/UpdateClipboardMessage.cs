@@ -21,7 +21,7 @@ namespace Common.Client.Messages
 			var bytesCreatedAt = BitConverter.GetBytes(CreatedAt.Ticks);
 			var messageLength = 46;
 			var message = new byte[messageLength];
-			message[1] = 40;
+			message[1] = (byte)MessageType.UpdateClipboard;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageLength), 0, message, 2, 4);
 
 			Buffer.BlockCopy(bytesCreatedAt, 0, message, 6, 8);

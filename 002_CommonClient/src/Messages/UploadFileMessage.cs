@@ -31,7 +31,7 @@ namespace Common.Client.Messages
 		{
 			var messageLength = 18 + FilePartLength;
 			var message = new byte[messageLength];
-			message[1] = 7;
+			message[1] = (byte)MessageType.UploadFile;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageLength), 0, message, 2, 4);
 
 			Buffer.BlockCopy(BitConverter.GetBytes(UploadId), 0, message, 6, 4);

@@ -27,7 +27,7 @@ namespace Common.Client.Messages
 			var bytesFilename = Encoding.UTF8.GetBytes(FileName);
 			var messageLength = 24 + bytesFilename.Length;
 			var message = new byte[messageLength];
-			message[1] = 6;
+			message[1] = (byte)MessageType.UploadCommand;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageLength), 0, message, 2, 4);
 
 			message[6] = (byte)Action;

@@ -12,7 +12,7 @@ namespace Common.Client.Messages
         {
             var length = 4 + 2 + 1;
             var rawMessage = new byte[length];
-            rawMessage[1] = 103;
+            rawMessage[1] = (byte)MessageType.P2PWillDisconnect;
             Buffer.BlockCopy(BitConverter.GetBytes(length), 0, rawMessage, 2, 4);
             return rawMessage;
         }
