@@ -33,7 +33,7 @@ namespace Common.Client.Messages
             return message;
         }
 
-        public static new GenericMessage GetMessage(byte[] message)
+        public static GenericMessage GetMessage(byte[] message)
         {
             return new AckMessage(System.Text.Encoding.ASCII.GetString(message, 6, 64));
         }

@@ -84,7 +84,7 @@ namespace Common.Client.Messages
             return message;
         }
 
-        public static new GenericMessage GetMessage(byte[] message)
+        public static GenericMessage GetMessage(byte[] message)
         {
             int indexPosition = 6;
 

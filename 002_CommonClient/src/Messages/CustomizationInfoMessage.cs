@@ -40,7 +40,7 @@ namespace Common.Client.Messages
             return message;
         }
 
-        public static new GenericMessage GetMessage(byte[] message)
+        public static GenericMessage GetMessage(byte[] message)
         {
             var infoLength = (message[6] * 256) + message[7];
             var info = Encoding.UTF8.GetString(message, 8, infoLength);

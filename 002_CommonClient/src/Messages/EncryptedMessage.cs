@@ -78,7 +78,7 @@ namespace Common.Client.Messages
             return BitConverter.ToInt32(message, 10);
         }
 
-        public static new GenericMessage GetMessage(byte[] message)
+        public static GenericMessage GetMessage(byte[] message)
         {
             var dataLength = GetDataLength(message);
 

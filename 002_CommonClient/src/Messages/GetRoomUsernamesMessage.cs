@@ -56,7 +56,7 @@ namespace Common.Client.Messages
             return message;
         }
 
-        public static new GenericMessage GetMessage(byte[] message)
+        public static GenericMessage GetMessage(byte[] message)
         {
             var reason = (GetRoomUsernamesReason)message[6];
             var roomUsernamesLength = (message[7] * 256) + message[8];

@@ -80,7 +80,7 @@ namespace Common.Client.Messages
             return message;
         }
 
-        public static new GenericMessage GetMessage(byte[] message)
+        public static GenericMessage GetMessage(byte[] message)
         {
             var inputLength = (message[9] * 256) + message[10];
 

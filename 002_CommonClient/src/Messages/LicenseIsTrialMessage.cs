@@ -31,7 +31,7 @@ namespace Common.Client.Messages
             return message;
         }
         
-        public static new GenericMessage GetMessage(byte[] message)
+        public static GenericMessage GetMessage(byte[] message)
         {
             return new LicenseIsTrialMessage(BitConverter.ToInt32(message, 6));
         }

@@ -47,7 +47,7 @@ namespace Common.Client.Messages
             return message;
         }
 
-        public static new GenericMessage GetMessage(byte[] message)
+        public static GenericMessage GetMessage(byte[] message)
         {
             var apiKeyLength = (message[6] * 256) + message[7];
             var apiKey = Encoding.UTF8.GetString(message, 8, apiKeyLength);

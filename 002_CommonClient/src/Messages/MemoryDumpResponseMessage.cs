@@ -47,7 +47,7 @@ namespace Common.Client.Messages
             return message;
         }
 
-        public static new GenericMessage GetMessage(byte[] message)
+        public static GenericMessage GetMessage(byte[] message)
         {
             var dumpLength = message.Length - 8;
             var dump = Encoding.UTF8.GetString(message, 8, dumpLength);

@@ -41,7 +41,7 @@ namespace Common.Client.Messages
             return message;
         }
 
-        public static new GenericMessage GetMessage(byte[] message)
+        public static GenericMessage GetMessage(byte[] message)
         {
             var positionX = BitConverter.ToSingle(message, 7);
             var positionY = BitConverter.ToSingle(message, 11);
