@@ -597,9 +597,9 @@ namespace Common.Client
             }
 
             List<GenericMessage> messagesToSend = null;
-            // Only screen frames longer than 1194 are split. All other messages are sent as a
+            // Only screen frames longer than FragmentMessage.MaxDataLength are split. All other messages are sent as a
             // single datagram whatever their size.
-            if (message is ScreenFrameMessage screenFrameMessage && screenFrameMessage.FrameLength > 1194)
+            if (message is ScreenFrameMessage screenFrameMessage && screenFrameMessage.FrameLength > FragmentMessage.MaxDataLength)
             {
                 messagesToSend = message.SplitMessage();
             }

@@ -102,8 +102,8 @@ namespace Common.Client.Helpers
                     UploadMessage um = new UploadMessage(UploadAction.Send, id, fs.Length, info.Name, true);
                     networkManager.SendMessage(um);
 
-                    byte[] buffer = new byte[65518];
-                    int chunks = Convert.ToInt32(Math.Ceiling(fs.Length / 65518d));
+                    byte[] buffer = new byte[UploadFileMessage.MaxFilePartLength];
+                    int chunks = Convert.ToInt32(Math.Ceiling(fs.Length / (double)UploadFileMessage.MaxFilePartLength));
                     int offset = 0;
                     for (int part = 0; part < chunks; ++part)
                     {

@@ -13,7 +13,7 @@ namespace Common.Client.Messages
         #region Properties
 
         public static int UserNameMaxSize = 1024;
-        public static int TextMaxSize = 65536 - UserNameMaxSize - 2 - 4 - 2 - 2 - 8 - 16;
+        public static int TextMaxSize = MaxBufferLength - UserNameMaxSize - 2 - 4 - 2 - 2 - 8 - 16;
 
         public string Username { get; private set; }
         public string Text { get; private set; }

@@ -287,10 +287,10 @@ namespace Common.Client.Messages
             bytesRead = 0;
 
             // Get the common header
-            var commonHeader = new byte[6];
-            bytesRead = sslStream.ReadAtLeast(commonHeader, 6, false); // opcode + length
+            var commonHeader = new byte[CommonHeaderLength];
+            bytesRead = sslStream.ReadAtLeast(commonHeader, CommonHeaderLength, false); // opcode + length
 
-            if (bytesRead != 6)
+            if (bytesRead != CommonHeaderLength)
             {
                 Log.Invoke($"[{managedThreadId}] Error - number of bytes read ({bytesRead}) is different than the common header length");
                 return commonHeader;
@@ -342,7 +342,7 @@ namespace Common.Client.Messages
         public List<GenericMessage> SplitMessage()
         {
             var rawMessage = GetRawMessage();
-            var nbOfFragments = (int)Math.Ceiling((double)rawMessage.Length / 1194);
+            var nbOfFragments = (int)Math.Ceiling((double)rawMessage.Length / FragmentMessage.MaxDataLength);
             var fragments = new List<GenericMessage>(nbOfFragments);
             var sha256 = SecretHelper.ComputeSha256Hash(rawMessage);
             var length = 0;
@@ -350,7 +350,7 @@ namespace Common.Client.Messages
             for (int i = 0; i < nbOfFragments; i++)
             {
                 var lim = rawMessage.Length - length;
-                var addedLength = lim < 1194 ? lim : 1194;
+                var addedLength = lim < FragmentMessage.MaxDataLength ? lim : FragmentMessage.MaxDataLength;
                 var fragmentData = new byte[addedLength];
                 Buffer.BlockCopy(rawMessage, length, fragmentData, 0, addedLength);
                 var fragment = new FragmentMessage(sha256, rawMessage.Length, i, nbOfFragments, fragmentData, addedLength);

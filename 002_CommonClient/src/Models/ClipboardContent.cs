@@ -144,7 +144,7 @@ namespace Common.Client.Models
                 throw new InvalidOperationException("This content is already fully restored!");
             }
 
-            long position = (long)clipboardFragmentMessage.SequenceNumber * 65413;
+            long position = (long)clipboardFragmentMessage.SequenceNumber * ClipboardFragmentMessage.MaxDataLength;
             if (clipboardFragmentMessage.SequenceNumber < 0 ||
                 clipboardFragmentMessage.SequenceNumber >= ContentTotalSequenceNumber ||
                 clipboardFragmentMessage.SequenceData == null ||
@@ -188,7 +188,7 @@ namespace Common.Client.Models
                 for (int sequenceNumber = 0; sequenceNumber < ContentTotalSequenceNumber; sequenceNumber++)
                 {
                     var remainingLength = dataLength - currentOffset;
-                    int currentPartLength = (int)(remainingLength < 65413 ? remainingLength : 65413);
+                    int currentPartLength = (int)(remainingLength < ClipboardFragmentMessage.MaxDataLength ? remainingLength : ClipboardFragmentMessage.MaxDataLength);
                     byte[] currentPart = new byte[currentPartLength];
                     DataStream.Read(currentPart, 0, currentPartLength);
                     yield return new ClipboardFragmentMessage(Id, TotalSequenceNumber, Type, dataLength, sequenceNumber, ContentTotalSequenceNumber, currentPartLength, currentPart);

@@ -123,7 +123,7 @@ namespace Common.Client.Models
                     case ClipboardContentType.Bitmap:
                     case ClipboardContentType.TIFF:
                         content.Length = new FileInfo(content.ContentFilePath).Length;
-                        content.ContentTotalSequenceNumber = (int)Math.Ceiling(content.Length / 65413f);
+                        content.ContentTotalSequenceNumber = (int)Math.Ceiling(content.Length / (float)ClipboardFragmentMessage.MaxDataLength);
                         break;
                     case ClipboardContentType.FileDropList:
                         // An earlier request already put the listed files in an archive.
@@ -159,7 +159,7 @@ namespace Common.Client.Models
                         var fi = new FileInfo(outputPackedFilesPath);
                         content.ContentFilePath = outputPackedFilesPath;
                         content.Length = fi.Length;
-                        content.ContentTotalSequenceNumber = (int)Math.Ceiling(content.Length / 65413f);
+                        content.ContentTotalSequenceNumber = (int)Math.Ceiling(content.Length / (float)ClipboardFragmentMessage.MaxDataLength);
                         break;
                 }
             }

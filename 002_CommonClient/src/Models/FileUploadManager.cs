@@ -108,7 +108,7 @@ namespace Common.Client.Models
                     this.networkManager.SendMessage(uploadMessage);
 
                     // set chunk size (must not exceed 65535 because of UDP)
-                    byte[] block = new byte[65518];
+                    byte[] block = new byte[UploadFileMessage.MaxFilePartLength];
                     int currentLength;
                     int fileSent = 0;
 

@@ -31,7 +31,7 @@ namespace Common.Client.Models
             DestinationFilePath = destinationFilePath;
 
             currentLength = 0;
-            expectedSequences = Math.Max(1, Convert.ToInt32(Math.Ceiling(length / 65518d)));
+            expectedSequences = Math.Max(1, Convert.ToInt32(Math.Ceiling(length / (double)UploadFileMessage.MaxFilePartLength)));
             receivedSequences = Enumerable.Repeat(false, expectedSequences).ToArray();
 
 
@@ -74,7 +74,7 @@ namespace Common.Client.Models
                     return false;
                 }
 
-                var position = (message.SequenceNumber - 1) * 65518L;
+                var position = (message.SequenceNumber - 1) * (long)UploadFileMessage.MaxFilePartLength;
                 if (position + message.FilePartLength > Length)
                 {
                     return false;
