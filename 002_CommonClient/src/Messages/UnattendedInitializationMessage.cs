@@ -54,7 +54,7 @@ namespace Common.Client.Messages
 
 		public static int ParseProtocolVersion(byte[] message)
 		{
-			return (int)message[6];
+			return message[6];
 		}
 	}
 }

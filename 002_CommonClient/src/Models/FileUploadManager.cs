@@ -29,7 +29,7 @@ namespace Common.Client.Models
         /// Progress is measured against bytes registered so far. Files register their size as they
         /// start, so the percentage can fall when a new file begins.
         /// </summary>
-        public double PercentageProgress => this.totalBytesToSend == 0 ? 0 : (double)Interlocked.Read(ref this.currentSentBytesRatio) / (double)Interlocked.Read(ref this.totalBytesToSend) * 100;
+        public double PercentageProgress => this.totalBytesToSend == 0 ? 0 : (double)Interlocked.Read(ref this.currentSentBytesRatio) / Interlocked.Read(ref this.totalBytesToSend) * 100;
 
         // controlling logic
         public CancellationTokenSource uploaderCancellationTokenSource = new CancellationTokenSource();
