@@ -52,38 +52,38 @@ namespace Common.Client
                 if (_langs == null)
                 {
                     _langs = new Dictionary<string, Lang>();
-                    string[] Langs = FuncAvailableLangs();
-                    if (Langs != null)
+                    string[] langFiles = FuncAvailableLangs();
+                    if (langFiles != null)
                     {
-                        foreach (var Lang in Langs)
+                        foreach (var langFile in langFiles)
                         {
                             try
                             {
                                 // A file name without a match yields an empty tag, which the
                                 // culture lookup rejects and the catch skips.
-                                string IetfLanguageTag = new Regex("lang\\.([a-zA-Z\\-]+)\\.ini").Match(Lang).Groups[1].Value;
-                                string Name = "";
+                                string ietfLanguageTag = new Regex("lang\\.([a-zA-Z\\-]+)\\.ini").Match(langFile).Groups[1].Value;
+                                string name = "";
                                 // zh-tw and zh-cn get fixed names instead of the culture's native
                                 // name.
-                                if ("zh-tw".Equals(IetfLanguageTag, StringComparison.CurrentCultureIgnoreCase))
+                                if ("zh-tw".Equals(ietfLanguageTag, StringComparison.CurrentCultureIgnoreCase))
                                 {
-                                    Name = "繁体中文";
+                                    name = "繁体中文";
                                 }
-                                else if ("zh-cn".Equals(IetfLanguageTag, StringComparison.CurrentCultureIgnoreCase))
+                                else if ("zh-cn".Equals(ietfLanguageTag, StringComparison.CurrentCultureIgnoreCase))
                                 {
-                                    Name = "简体中文";
+                                    name = "简体中文";
                                 }
                                 else
                                 {
-                                    Name = CultureInfo.GetCultureInfoByIetfLanguageTag(IetfLanguageTag).NativeName;
+                                    name = CultureInfo.GetCultureInfoByIetfLanguageTag(ietfLanguageTag).NativeName;
                                     // Capitalises only the first character, so "français" becomes
                                     // "Français".
-                                    Name = char.ToUpper(Name[0]).ToString() + Name.Substring(1);
+                                    name = char.ToUpper(name[0]).ToString() + name.Substring(1);
                                 }
 
                                 // A second file with the same tag makes Add throw; the catch drops
                                 // it and the first one stays.
-                                _langs.Add(IetfLanguageTag, new Lang(Name, IetfLanguageTag));
+                                _langs.Add(ietfLanguageTag, new Lang(name, ietfLanguageTag));
                             }
                             catch
                             {

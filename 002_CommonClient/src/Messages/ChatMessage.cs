@@ -60,8 +60,8 @@ namespace Common.Client.Messages
                 ? TextMaxSize
                 : textBytes.Length;
 
-            var sentTiemBytesCount = 8;
-            var messageLength = 6 + 2 + 2 + usernameBytesCount + textBytesCount + 16 + sentTiemBytesCount;
+            var sentTimeBytesCount = 8;
+            var messageLength = 6 + 2 + 2 + usernameBytesCount + textBytesCount + 16 + sentTimeBytesCount;
             var result = new byte[messageLength];
             result[1] = (byte)MessageType.Chat;
 
@@ -74,7 +74,7 @@ namespace Common.Client.Messages
             Buffer.BlockCopy(textBytes, 0, result, 10 + usernameBytesCount, textBytesCount);
             Buffer.BlockCopy(Id.ToByteArray(), 0, result, 10 + usernameBytesCount + textBytesCount, 16);
             var sentTimeBytes = BitConverter.GetBytes(this.SentTime.Ticks);
-            Buffer.BlockCopy(sentTimeBytes, 0, result, 10 + usernameBytesCount + textBytesCount + 16, sentTiemBytesCount);
+            Buffer.BlockCopy(sentTimeBytes, 0, result, 10 + usernameBytesCount + textBytesCount + 16, sentTimeBytesCount);
 
             return result;
         }
@@ -95,10 +95,10 @@ namespace Common.Client.Messages
                 msgId = new Guid(idBytes);
             }
             var sentTime = DateTime.MinValue; // for support for old versions
-            var pointer2 = 10 + usernameBytesCount + textBytesCount + 16;
-            if (message.Length >= pointer2 + 8)
+            var sentTimePointer = 10 + usernameBytesCount + textBytesCount + 16;
+            if (message.Length >= sentTimePointer + 8)
             {
-                var sentTicks = BitConverter.ToInt64(message, pointer2);
+                var sentTicks = BitConverter.ToInt64(message, sentTimePointer);
                 sentTime = new DateTime(sentTicks, DateTimeKind.Utc);
             }
             var result = new ChatMessage(username, text, msgId, sentTime);

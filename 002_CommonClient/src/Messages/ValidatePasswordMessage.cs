@@ -12,10 +12,10 @@ namespace Common.Client.Messages
         public bool IsValidPassword { get; set; }
         public Guid UniqueId { get; private set; }
         public string ViewerGivenPassword { get; private set; }
-        public ValidatePasswordMessage(bool validatePasswordMessageType, bool isValidPassword, Guid uniqueId, string viewerGivenPassword)
+        public ValidatePasswordMessage(bool isValidationAnswer, bool isValidPassword, Guid uniqueId, string viewerGivenPassword)
         {
 
-            this.isValidationAnswer = validatePasswordMessageType;
+            this.isValidationAnswer = isValidationAnswer;
             this.IsValidPassword = isValidPassword;
             this.UniqueId = uniqueId;
             this.ViewerGivenPassword = viewerGivenPassword;
@@ -49,18 +49,18 @@ namespace Common.Client.Messages
 
         public static GenericMessage GetMessage(byte[] message)
         {
-            bool validatePasswordMessageType = (message[6] == Convert.ToByte(1));
+            bool isValidationAnswer = (message[6] == Convert.ToByte(1));
             bool isValidPassword = (message[7] == Convert.ToByte(1));
 
             byte[] uniqueGuid = new byte[16];
             Buffer.BlockCopy(message, 10, uniqueGuid, 0, 16);
 
-            Guid UniqueId = new Guid(uniqueGuid);
+            Guid uniqueId = new Guid(uniqueGuid);
 
             int viewerGivenPasswordlength = (message[8] * 256) + (message[9]);
-            string ViewerGivenPassword = System.Text.Encoding.UTF8.GetString(message, 26, viewerGivenPasswordlength);
+            string viewerGivenPassword = System.Text.Encoding.UTF8.GetString(message, 26, viewerGivenPasswordlength);
 
-            return new ValidatePasswordMessage(validatePasswordMessageType, isValidPassword, UniqueId, ViewerGivenPassword);
+            return new ValidatePasswordMessage(isValidationAnswer, isValidPassword, uniqueId, viewerGivenPassword);
         }
     }
 }

@@ -157,9 +157,9 @@ namespace Common.Client.Models
 
                 if (updatedVideoQuality != currentVideoQuality)
                 {
-                    var updatedVideoQuality2 = updatedVideoQuality;
+                    var upgradedVideoQuality = updatedVideoQuality;
                     // do not increase video quality if the difference was downgraded a certain amount of number of times
-                    if (videoQualityDowngradeQueue.Where(q => q == updatedVideoQuality2).Count() >= 3 && ((DateTime.UtcNow - lastVideoQualityAdjustmentTime) < TimeSpan.FromSeconds(BlockTimeBeforeUpgrade)))
+                    if (videoQualityDowngradeQueue.Where(q => q == upgradedVideoQuality).Count() >= 3 && ((DateTime.UtcNow - lastVideoQualityAdjustmentTime) < TimeSpan.FromSeconds(BlockTimeBeforeUpgrade)))
                     {
                         return false;
                     }
