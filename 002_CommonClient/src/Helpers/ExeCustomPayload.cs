@@ -57,9 +57,9 @@ namespace Common.Client.Helpers
             long result = -1;
 
             Byte[] bytes = new Byte[1];
-            long startPEHeader = 0;
-            UInt32 offset = 0;
-            long locationOfCertificateTableEntry = 0;
+            long certificateTableStart = 0;
+            UInt32 certificateTableLength = 0;
+            long peHeaderStart = 0;
 
             using (BinaryReader br = new BinaryReader(File.OpenRead(sourceFilePath)))
             {
@@ -84,7 +84,7 @@ namespace Common.Client.Helpers
                                 string zero2 = new string(Encoding.ASCII.GetChars(bytes));
                                 if (zero2.Equals("\0"))
                                 {
-                                    locationOfCertificateTableEntry = br.BaseStream.Position;
+                                    peHeaderStart = br.BaseStream.Position;
                                     break;
                                 }
                             }
@@ -92,7 +92,7 @@ namespace Common.Client.Helpers
                     }
                 }
 
-                if (locationOfCertificateTableEntry == 0)
+                if (peHeaderStart == 0)
                 {
                     log.Error("PE Header not found");
                     return -1;
@@ -102,44 +102,39 @@ namespace Common.Client.Helpers
 
                 #region Find certificate Table
 
-                startPEHeader = 0;
-                offset = 0;
-
-
                 br.BaseStream.Position += CERTIFICATE_ENTRY_OFFSET;
 
-                startPEHeader = BitConverter.ToUInt32(br.ReadBytes(4), 0);
+                certificateTableStart = BitConverter.ToUInt32(br.ReadBytes(4), 0);
 
-                offset = BitConverter.ToUInt32(br.ReadBytes(4), 0);
+                certificateTableLength = BitConverter.ToUInt32(br.ReadBytes(4), 0);
 
                 // start by jumping into certificate table 
-                br.BaseStream.Position = startPEHeader;
+                br.BaseStream.Position = certificateTableStart;
 
                 // A certificate table has its beginning flaged with the size of the table
                 // we read it 
-                UInt32 sourceCertificateLength = 0;
-                sourceCertificateLength = BitConverter.ToUInt32(br.ReadBytes(4), 0);
+                UInt32 sourceCertificateLength = BitConverter.ToUInt32(br.ReadBytes(4), 0);
 
-                if (offset != sourceCertificateLength)
+                if (certificateTableLength != sourceCertificateLength)
                 {
                     log.Error("Failed to read certificate table location properly");
                     return -1;
                 }
 
-                if (startPEHeader + offset != br.BaseStream.Length)
+                if (certificateTableStart + certificateTableLength != br.BaseStream.Length)
                 {
                     log.Error("The certificate table is not located at the end of the file!");
                     return -1;
                 }
 
-                var certificateRawContent = br.ReadBytes((int)offset);
+                var certificateRawContent = br.ReadBytes((int)certificateTableLength);
                 var indexes = certificateRawContent.Locate(Encoding.ASCII.GetBytes(BeginBlobDelimiter));
                 if (indexes == null || indexes.Length != 1)
                 {
                     log.Error("Failed to read find blob location");
                     return -1;
                 }
-                result = startPEHeader + 4 + indexes[0] + BeginBlobDelimiter.Length; // 4bytes for win_cert_length
+                result = certificateTableStart + 4 + indexes[0] + BeginBlobDelimiter.Length; // 4bytes for win_cert_length
                 #endregion  Find certificate Table
             }
             return result;
@@ -154,9 +149,9 @@ namespace Common.Client.Helpers
                 return false;
             }
 
-            var locationOfCertificateTableEntry = GetBeginBlobContentIndex(sourceFilePath);
+            var beginBlobContentIndex = GetBeginBlobContentIndex(sourceFilePath);
 
-            if (locationOfCertificateTableEntry < 0)
+            if (beginBlobContentIndex < 0)
             {
                 return false;
             }
@@ -164,7 +159,7 @@ namespace Common.Client.Helpers
             {
                 using (BinaryReader br = new BinaryReader(File.OpenRead(sourceFilePath)))
                 {
-                    br.BaseStream.Position = locationOfCertificateTableEntry;
+                    br.BaseStream.Position = beginBlobContentIndex;
                     var blobBytes = br.ReadBytes(BlobSize - 1);
                     string blobContent = Encoding.ASCII.GetString(blobBytes).Replace("\0", "");
 
@@ -199,8 +194,8 @@ namespace Common.Client.Helpers
                 return false;
             }
 
-            var locationOfCertificateTableEntry = GetBeginBlobContentIndex(sourceFilePath);
-            if (locationOfCertificateTableEntry < 0)
+            var beginBlobContentIndex = GetBeginBlobContentIndex(sourceFilePath);
+            if (beginBlobContentIndex < 0)
             {
                 return false;
             }
@@ -215,7 +210,7 @@ namespace Common.Client.Helpers
 
                     Buffer.BlockCopy(blobInfoBytes, 0, bytes, 0, blobInfoBytes.Length);
 
-                    bw.BaseStream.Position = locationOfCertificateTableEntry;
+                    bw.BaseStream.Position = beginBlobContentIndex;
                     bw.Write(bytes, 0, BlobSize - 1);
                 }
             }
