@@ -20,8 +20,8 @@ namespace Common.Client
         {
             var stream = Stream;
             LastKeepAlive = DateTime.Now;
-            checkLastKeepAliveTimer.Elapsed -= cn;
-            checkLastKeepAliveTimer.Elapsed += cn;
+            checkLastKeepAliveTimer.Elapsed -= CheckLastKeepAlive;
+            checkLastKeepAliveTimer.Elapsed += CheckLastKeepAlive;
             checkLastKeepAliveTimer.Start();
 
             try

@@ -183,7 +183,7 @@ namespace Common.Client
         /// Elapsed handler: closes the socket when no keep-alive came in the last 15 seconds; with
         /// 5-second ticks that means about 15–20 s of silence.
         /// </summary>
-        private void cn(object source, ElapsedEventArgs eventArg)
+        private void CheckLastKeepAlive(object source, ElapsedEventArgs eventArg)
         {
             try
             {

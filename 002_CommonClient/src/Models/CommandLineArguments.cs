@@ -111,10 +111,10 @@ namespace Common.Client.Models
                     case "/computer-name":
                         if (Arguments.Length > i + 1)
                         {
-                            string cn = Arguments[i + 1];
-                            if (cn != null && !string.IsNullOrEmpty(cn))
+                            string computerName = Arguments[i + 1];
+                            if (computerName != null && !string.IsNullOrEmpty(computerName))
                             {
-                                ComputerName = cn;
+                                ComputerName = computerName;
                                 i++;
                                 IsClientConfiguration = true;
                             }
