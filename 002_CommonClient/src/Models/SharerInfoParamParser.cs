@@ -33,15 +33,13 @@ namespace Common.Client.Models
             var specialParam = GetMostNestedSpecialParam(result);
             while (!string.IsNullOrEmpty(specialParam))
             {
+                if (!TryComputeSpecialParam(specialParam, out var computedSharerInfoParam, systemInfoHelper))
                 {
-                    if (!TryComputeSpecialParam(specialParam, out var computedSharerInfoParam, systemInfoHelper))
-                    {
-                        invalidSpecialParams.Add(specialParam);
-                        success = false;
-                    }
-
-                    result = result.Replace(specialParam, computedSharerInfoParam);
+                    invalidSpecialParams.Add(specialParam);
+                    success = false;
                 }
+
+                result = result.Replace(specialParam, computedSharerInfoParam);
                 specialParam = GetMostNestedSpecialParam(result);
             }
 
@@ -105,7 +103,6 @@ namespace Common.Client.Models
             try
             {
                 //we need create temp ini file to check section fields' format
-                var tmpSections = new List<SharerInfoSection>();
                 File.WriteAllText(fileName, rawSharerInfoTemplate, Encoding.Unicode);
                 var sectionReader = new FileIniDataParser();
                 var _ = sectionReader.ReadFile(fileName, Encoding.Unicode);
