@@ -102,9 +102,9 @@ namespace Common.Client.Models
 
                     // A random id ties the chunks and any cancel message to this file. Ids are not
                     // checked for uniqueness between files.
-                    int random = new Random().Next();
+                    int uploadId = new Random().Next();
 
-                    UploadMessage uploadMessage = new UploadMessage(UploadAction.Send, random, totalLength, fileInfo.Name);
+                    UploadMessage uploadMessage = new UploadMessage(UploadAction.Send, uploadId, totalLength, fileInfo.Name);
                     this.networkManager.SendMessage(uploadMessage);
 
                     // set chunk size (must not exceed 65535 because of UDP)
@@ -118,7 +118,7 @@ namespace Common.Client.Models
                         // cancel upload if cancellation has been requested
                         if (queueItem.Token.IsCancellationRequested)
                         {
-                            UploadMessage cancelUploadMessage = new UploadMessage(UploadAction.Cancel, random, totalLength, fileInfo.Name);
+                            UploadMessage cancelUploadMessage = new UploadMessage(UploadAction.Cancel, uploadId, totalLength, fileInfo.Name);
                             this.networkManager.SendMessage(cancelUploadMessage);
 
                             networkManager.chatMessageDisplayer.DisplayChatMessage(new ChatMessage(Lang.Translate("V1", "System"), Lang.Translate("V1", "UploadCancelledForFile") + " " + fileInfo.Name.Replace("#RS.tar.gz", "")), false);
@@ -132,7 +132,7 @@ namespace Common.Client.Models
                         byte[] data = new byte[currentLength];
                         Buffer.BlockCopy(block, 0, data, 0, currentLength);
 
-                        UploadFileMessage uploadFileMessage = new UploadFileMessage(random, i + 1, data, currentLength);
+                        UploadFileMessage uploadFileMessage = new UploadFileMessage(uploadId, i + 1, data, currentLength);
                         this.networkManager.SendMessage(uploadFileMessage);
 
                         fileSent += currentLength;
