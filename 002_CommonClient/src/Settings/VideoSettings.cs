@@ -115,12 +115,12 @@ namespace Common.Client.Settings
             {
                 if (DefaultTargetWidth > DefaultTargetHeight)
                 {
-                    DefaultTargetHeight = ConvertToIntUpperEven(DefaultTargetHeight * 1920f / DefaultTargetWidth);
+                    DefaultTargetHeight = ConvertToIntUpperEven(DefaultTargetHeight * (float)MaxSupportedVP8WidthHeight / DefaultTargetWidth);
                     DefaultTargetWidth = MaxSupportedVP8WidthHeight;
                 }
                 else
                 {
-                    DefaultTargetWidth = ConvertToIntUpperEven(DefaultTargetWidth * 1920f / DefaultTargetHeight);
+                    DefaultTargetWidth = ConvertToIntUpperEven(DefaultTargetWidth * (float)MaxSupportedVP8WidthHeight / DefaultTargetHeight);
                     DefaultTargetHeight = MaxSupportedVP8WidthHeight;
                 }
             }
