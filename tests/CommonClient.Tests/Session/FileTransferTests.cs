@@ -72,8 +72,9 @@ namespace CommonClient.Tests.Session
             var destination = Path.Combine(Directory.CreateTempSubdirectory().FullName, "in", "data.bin");
             var data = new byte[70000];
             Random.Shared.NextBytes(data);
-            var first = new UploadFileMessage(7, 1, data[..65518], 65518);
-            var second = new UploadFileMessage(7, 2, data[65518..], 70000 - 65518);
+            var partLength = UploadFileMessage.MaxFilePartLength;
+            var first = new UploadFileMessage(7, 1, data[..partLength], partLength);
+            var second = new UploadFileMessage(7, 2, data[partLength..], data.Length - partLength);
 
             using (var file = new UploadedFile(7, "data.bin", data.Length, destination))
             {
@@ -89,7 +90,7 @@ namespace CommonClient.Tests.Session
 
             using (var shortFile = new UploadedFile(9, "short.bin", data.Length, destination + ".2"))
             {
-                Assert.False(shortFile.AppendData(new UploadFileMessage(9, 1, data[..65518], 65518)));
+                Assert.False(shortFile.AppendData(new UploadFileMessage(9, 1, data[..partLength], partLength)));
                 Assert.Throws<Exception>(() => shortFile.AppendData(new UploadFileMessage(9, 2, data[..100], 100)));
             }
 
