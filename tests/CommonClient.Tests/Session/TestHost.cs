@@ -40,6 +40,14 @@ namespace CommonClient.Tests.Session
             var info = new ConnectionInfo { Role = role, RelayHostname = "localhost", Port = port, RoomId = room, DisplayName = name, Password = password, IsFreshdeskSet = isFreshdeskSet };
             host.NetworkManager = new NetworkManager(info, host, host.FileUploadHelper, host, host, host);
             host.NetworkManager.Connect();
+            if (host.SharerPassword != null)
+            {
+                // The relay answers only once it has admitted the sharer, so a viewer that joins
+                // next finds it there.
+                host.NetworkManager.SendMessage(new GetRoomUsernamesMessage(GetRoomUsernamesReason.UpdateRoomUserList));
+                host.WaitFor<GetRoomUsernamesMessage>();
+            }
+
             return host;
         }
 
