@@ -66,7 +66,7 @@ namespace Common.Client.Messages
 
 
 
-            // IsCaspLock
+            // IsCapsLocked
             message[15] = (byte)(IsCapsLocked ? 1 : 0);
 
             // input

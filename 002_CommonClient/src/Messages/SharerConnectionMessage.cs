@@ -76,7 +76,7 @@ namespace Common.Client.Messages
 
         public static GenericMessage GetMessage(byte[] message)
         {
-            var isUnattended = message[7] == 1 ? true : false;
+            var isUnattended = message[7] == 1;
             var displayNameLength = message[8] * 256 + message[9];
             var displayName = Encoding.UTF8.GetString(message, 20, displayNameLength);
             var roomIdLength = message[10] * 256 + message[11];

@@ -45,7 +45,7 @@ namespace Common.Client.Messages
             var viewerClientIdBytes = new byte[16];
             Buffer.BlockCopy(message, 6 + 1 + 1 + 1 + 1, viewerClientIdBytes, 0, 16);
             var viewerClientId = new Guid(viewerClientIdBytes);
-            var isHelperWindowsConnected = message[6 + 1] == 1 ? true : false;
+            var isHelperWindowsConnected = message[6 + 1] == 1;
             var infoLength = message[6 + 1 + 1] * 256 + message[6 + 1 + 1 + 1];
             var sharerInfo = Encoding.UTF8.GetString(message, 6 + 1 + 1 + 1 + 1 + 16, infoLength);
             var operatingSystem = (OperatingSystemName)message[6 + 1 + 1 + 1 + 1 + 16 + infoLength];
