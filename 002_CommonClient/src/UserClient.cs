@@ -249,25 +249,25 @@ namespace Common.Client
 
         public static async Task<ExceptionResponse> GetUserExistsResponseAsync(string username, string password)
         {
-            ExceptionResponse registerResponse = null;
+            ExceptionResponse userExistsResponse = null;
 
             try
             {
-                var registerRequest = new LoginRequest()
+                var userExistsRequest = new LoginRequest()
                 {
                     UserName = username,
                     Password = password
                 };
 
                 var uri = Api.BaseUrl + "/userexists";
-                var requestMessage = CreateSignedMessage(HttpMethod.Post, uri, JsonConvert.SerializeObject(registerRequest));
+                var requestMessage = CreateSignedMessage(HttpMethod.Post, uri, JsonConvert.SerializeObject(userExistsRequest));
                 var responseMessage = await client.SendAsync(requestMessage);
 
                 // The body is read before the status check so that an error payload from the
                 // server is still returned to the caller. EnsureSuccessStatusCode then only adds a
-                // log entry, and registerResponse keeps the parsed body.
+                // log entry, and userExistsResponse keeps the parsed body.
                 var responseString = await responseMessage.Content.ReadAsStringAsync();
-                registerResponse = JsonConvert.DeserializeObject<ExceptionResponse>(responseString);
+                userExistsResponse = JsonConvert.DeserializeObject<ExceptionResponse>(responseString);
 
                 responseMessage.EnsureSuccessStatusCode();
             }
@@ -276,7 +276,7 @@ namespace Common.Client
                 log.Error("An error occurred", ex);
             }
 
-            return registerResponse;
+            return userExistsResponse;
         }
 
         public static async Task<ExceptionResponse> RegisterAsync(string username, string password, string displayName, string subscriptionKey = null)
