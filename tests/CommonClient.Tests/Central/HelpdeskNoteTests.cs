@@ -25,11 +25,8 @@ namespace CommonClient.Tests.Central
         public async Task FilesReceivedInTheSessionBecomeTheNoteAttachments()
         {
             await Servers.SignInNewUser("judy");
-            var room = TestHost.NewRoom();
-            using var sharer = TestHost.Connect(Role.Sharer, servers.Relay.Port, room, "Sharer", "abcd", isFreshdeskSet: true);
-            sharer.WaitForChat("Connected to the relay server");
-            using var viewer = TestHost.Connect(Role.Viewer, servers.Relay.Port, room, "Viewer", "abcd");
-            sharer.WaitForChat("Viewer has joined the room");
+            using var pair = TestHost.ConnectPair(servers.Relay.Port, isFreshdeskSet: true);
+            var (sharer, viewer) = (pair.Sharer, pair.Viewer);
 
             var folder = sharer.FileUploadHelper.Folder;
             var files = new Dictionary<string, int> { ["app.log"] = 1000, ["app.log.3"] = 2000, ["notes.docx"] = 100, ["dump.zip"] = 20971521 };

@@ -56,10 +56,10 @@ namespace CommonClient.Tests.Session
         /// <summary>
         /// A sharer and a viewer in a new room, the viewer admitted.
         /// </summary>
-        public static HostPair ConnectPair(int port)
+        public static HostPair ConnectPair(int port, bool isFreshdeskSet = false)
         {
             var room = NewRoom();
-            var sharer = Connect(ConnectionInfo.ConnectionRole.Sharer, port, room, "Sharer", "abcd");
+            var sharer = Connect(ConnectionInfo.ConnectionRole.Sharer, port, room, "Sharer", "abcd", isFreshdeskSet);
             sharer.WaitForChat("Connected to the relay server");
             var viewer = Connect(ConnectionInfo.ConnectionRole.Viewer, port, room, "Viewer", "abcd");
             sharer.WaitForChat("Viewer has joined the room");
