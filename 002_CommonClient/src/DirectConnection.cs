@@ -597,8 +597,8 @@ namespace Common.Client
             }
 
             List<GenericMessage> messagesToSend = null;
-            // Only screen frames longer than FragmentMessage.MaxDataLength are split. All other messages are sent as a
-            // single datagram whatever their size.
+            // Only screen frames longer than FragmentMessage.MaxDataLength are split. All other
+            // messages are sent as a single datagram whatever their size.
             if (message is ScreenFrameMessage screenFrameMessage && screenFrameMessage.FrameLength > FragmentMessage.MaxDataLength)
             {
                 messagesToSend = message.SplitMessage();
